@@ -134,8 +134,8 @@ public abstract class AbilityObjectSerializable : EntitySerializable {
 	}
 
 	/// <summary>
-	/// 1 to 4 are abilityOne to abilityFour, 5 is the ultimate, 6 the parry, anything else null.
-	/// Needs parent for 1 to 6.
+	/// 1 to 4 are abilityOne to abilityFour, 5 is the ultimate, anything else null.
+	/// Needs parent for 1 to 5.
 	/// </summary>
 	public AbilityInstance GetAbilityInfo() {
 		switch (abilityPos) {
@@ -149,8 +149,6 @@ public abstract class AbilityObjectSerializable : EntitySerializable {
 			return parent.abilityFour;
 		case 5:
 			return parent.ultimate;
-		case 6:
-			return parent.parry;
 		default:
 			return null;
 		}

@@ -12,7 +12,7 @@ public class AbilityUtility {
 	}
 
 	public enum DamageOriginType {
-		ABILITY, PASSIVE, EFFECT, MISCELLANEOUS
+		ABILITY, PASSIVE, EFFECT, MISCELLANEOUS, ATTACK, PURE
 	}
 
 	/// <summary>
