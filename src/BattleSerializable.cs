@@ -674,6 +674,9 @@ public class BattleSerializable : TyrantSerializable
             }
         }
 
+        // Not serialized, and a load runs no constructor: the occupancy is built fresh each time.
+        this.playerPositions = new Dictionary<HexCoordinates, List<int>>();
+        this.objectPositions = new Dictionary<HexCoordinates, List<int>>();
         this.PopulatePlayerCellsFresh();
         this.PopulateObjectCellsFresh();
 
