@@ -49,6 +49,9 @@ public class AbilityProjectileSerializable : AbilityObjectSerializable {
 		lineTraversed = new MoveDirection();
 		moveDirection = new MoveDirection();
 		tilesPerTurn = 0;
+		// A valid facing from the start, as a unit gets: 0 is no direction, and XmlSerializer
+		// refuses to write it when the battle is saved.
+		hexDirection = DirectionUtility.sideHexagonDirections.east;
 	}
 
 	public void InitAdjustment(ObjectUpdateAdjustment oa) {

@@ -673,10 +673,17 @@ public class BattleSerializable : TyrantSerializable
                 }
             }
         }
+        // Objects are entities too: a loaded one needs its adjustment stores as a unit does.
+        foreach (var pair in this.battleObjects)
+        {
+            pair.Value.PostLoadInit();
+        }
 
         // Not serialized, and a load runs no constructor: the occupancy is built fresh each time.
         this.playerPositions = new Dictionary<HexCoordinates, List<int>>();
         this.objectPositions = new Dictionary<HexCoordinates, List<int>>();
+        // Not serialized either: a loaded state starts with none removed; a clone keeps its copy.
+        this.removedObjects ??= new SerializableDictionary<int, AbilityObjectSerializable>();
         this.PopulatePlayerCellsFresh();
         this.PopulateObjectCellsFresh();
 

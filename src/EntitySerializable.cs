@@ -60,6 +60,17 @@ public abstract class EntitySerializable : TyrantSerializable {
 		storedTierThreeAdjustments   = new Dictionary<string, List<TierThreeAdjustment>>();
 	}
 
+	/// <summary>
+	/// A load runs no constructor, so the adjustment stores, not serialized, are made empty here.
+	/// </summary>
+	public override void PostLoadInit() {
+		base.PostLoadInit();
+		storedTierOneAdjustments        ??= new Dictionary<string, List<TierOneAdjustment>>();
+		storedDelayedTierOneAdjustments ??= new Dictionary<string, List<TierOneAdjustment>>();
+		storedTierTwoAdjustments        ??= new Dictionary<string, List<TierTwoAdjustment>>();
+		storedTierThreeAdjustments      ??= new Dictionary<string, List<TierThreeAdjustment>>();
+	}
+
 	#region Adjustment interface
 
 	public void AddTierOneAdjustment(TierOneAdjustment toa) {
