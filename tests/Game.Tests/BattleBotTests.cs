@@ -3,32 +3,20 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
+using Phase = BattleSerializable.LevelPhaseType;
 
 /// <summary>The bots in the deployment phase of the offline battle's set-up (OfflineGame.Create), logs in a fresh folder.</summary>
-public class BattleBotTests : IDisposable
+public class BattleBotTests : TempFolder
 {
-	readonly string logsRoot = Path.Combine(Path.GetTempPath(), "bots-" + Guid.NewGuid().ToString("N"));
-
-	public void Dispose()
-	{
-		if (Directory.Exists(logsRoot)) Directory.Delete(logsRoot, true);
-	}
-
 	static HexCellDataList Arena() { return MapLibrary.All().Single(m => m.Name == "arena").Load(); }
 
-	OfflineGame Game(HexCellDataList map) { return OfflineGame.Create(new GameSettings().Load(), map, BotDifficulty.NORMAL, logsRoot); }
+	OfflineGame Game(HexCellDataList map) { return OfflineGame.Create(new GameSettings().Load(), map, BotDifficulty.NORMAL, root); }
 
 	/// <summary>Plays frames until the deployment phase has come and gone.</summary>
 	static void PlayDeployment(OfflineGame game)
 	{
-		bool deploying = false;
-		for (int frame = 0; frame < 2000; frame++) {
-			game.bots.Play(game.sim, Program.FRAME_MILLISECONDS);
-			game.sim.Tick(Program.FRAME_MILLISECONDS);
-			if (game.sim.battleData.levelPhase == BattleSerializable.LevelPhaseType.DEPLOYMENT) deploying = true;
-			else if (deploying) return;
-		}
-		Assert.Fail("the deployment phase did not end");
+		game.PlayUntil(() => game.sim.battleData.levelPhase == Phase.DEPLOYMENT);
+		game.PlayUntil(() => game.sim.battleData.levelPhase != Phase.DEPLOYMENT);
 	}
 
 	[Fact]
@@ -53,7 +41,7 @@ public class BattleBotTests : IDisposable
 		Assert.Equal(game.sim.battleData.battleUnits.Keys.OrderBy(id => id), deployed.OrderBy(id => id));
 		Assert.All(heights, h => Assert.InRange(h, 0, 4));
 		// The simulation refused no tile a bot asked for.
-		Assert.DoesNotContain("deployment failed", File.ReadAllText(Path.Combine(logsRoot, "offline", "debug.log")));
+		Assert.DoesNotContain("deployment failed", File.ReadAllText(Path.Combine(root, "offline", "debug.log")));
 	}
 
 	[Fact]

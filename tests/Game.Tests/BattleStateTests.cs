@@ -5,30 +5,14 @@ using Xunit;
 using Phase = BattleSerializable.LevelPhaseType;
 
 // Saved battle states, copies and rollback, on the start program's offline battle between bots.
-public class BattleStateTests : IDisposable
+public class BattleStateTests : TempFolder
 {
-	readonly string root = Path.Combine(Path.GetTempPath(), "battle-" + Guid.NewGuid().ToString("N"));
-
-	public void Dispose()
-	{
-		if (Directory.Exists(root)) Directory.Delete(root, true);
-	}
-
 	/// <summary>An offline battle on the arena, ticked as OfflineGame.Run ticks it until turn `turn` is played and its animation runs (POSTMOVE).</summary>
 	OfflineGame Play(int turn)
 	{
 		OfflineGame game = OfflineGame.Create(new GameSettings().Load(), MapLibrary.BuiltIn.Single(m => m.Name == "arena").Load(), BotDifficulty.NORMAL, root);
-		Tick(game, () => game.sim.battleData.turnCounter > turn && game.sim.battleData.levelPhase == Phase.POSTMOVE);
+		game.PlayUntil(() => game.sim.battleData.turnCounter > turn && game.sim.battleData.levelPhase == Phase.POSTMOVE);
 		return game;
-	}
-
-	static void Tick(OfflineGame game, Func<bool> until)
-	{
-		for (int frame = 0; frame < 5000 && !until(); frame++) {
-			game.bots.Play(game.sim, Program.FRAME_MILLISECONDS);
-			game.sim.Tick(Program.FRAME_MILLISECONDS);
-		}
-		Assert.True(until());
 	}
 
 	static string Units(BattleSerializable bs)
@@ -44,7 +28,7 @@ public class BattleStateTests : IDisposable
 		OfflineGame game = Play(10);
 		BattleSimulation sim = game.sim;
 		// On to a turn whose move changed a unit.
-		Tick(game, () => sim.battleData.levelPhase == Phase.POSTMOVE
+		game.PlayUntil(() => sim.battleData.levelPhase == Phase.POSTMOVE
 			&& sim.battleData.BuildSyncSummary() != sim.gameStates[sim.battleData.turnCounter - 1].BuildSyncSummary());
 		int now = sim.battleData.turnCounter;
 		string played = sim.battleData.BuildSyncSummary();
@@ -67,7 +51,7 @@ public class BattleStateTests : IDisposable
 		Assert.False(sim.Rollback(now + 1));
 
 		Assert.True(game.Run(5000));
-		Tick(game, () => sim.roundStartTurn > now);
+		game.PlayUntil(() => sim.roundStartTurn > now);
 		string before = at() + " " + sim.rollbackCount;
 		Assert.True(sim.gameStates.ContainsKey(now - 3));
 		Assert.False(sim.Rollback(now - 3));

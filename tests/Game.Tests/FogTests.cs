@@ -8,7 +8,7 @@ using TeamType = TeamUtility.TeamType;
 // Fog of war on a flat 14x3 board with one high tile, and a secret object placed by a script laid over
 // the base content as a rules package is (GameTypeLibrary.Content). The units keep a default job: a
 // scripted job's number (10000 on) is no JobEnum value, and XmlSerializer can't save a battle holding it.
-public class FogTests : IDisposable
+public class FogTests : TempFolder
 {
 	static readonly Dictionary<string, string> FILES = new Dictionary<string, string>
 	{
@@ -19,7 +19,7 @@ public class FogTests : IDisposable
 		{ "objects/cache.lua", "return { secret = true }" },
 	};
 
-	readonly string root = Path.Combine(Path.GetTempPath(), "fog-" + Guid.NewGuid().ToString("N"));
+	readonly SmallBattle battle;
 	readonly BattleSimulation sim;
 
 	/// <summary>Red unit 0 at (1,1) facing east, blue unit 1 at (12,1) facing west; (5,1) is 3 high.</summary>
@@ -28,36 +28,17 @@ public class FogTests : IDisposable
 		GameSettings rules = new GameSettings().Load();
 		rules.Content = RulesContent.LoadUncached(ContentSource.Base.Overlay("test", ContentSource.FromFiles("test", FILES, null)), new CollectingLuaLog());
 		rules.Refreshmaps();
-		var battle = new BattleSerializable { battleTeams = new List<BattleTeamSerializable>() };
-		for (int t = 0; t < 2; t++) {
-			var player = new BattlePlayerSerializable(t, "P" + t);
-			player.units.Add(new BattleUnitSerializable { unitId = t, job = JobUtility.JobEnum.SKIRMISHER, gender = GenderUtility.GenderEnum.MALE });
-			var team = new BattleTeamSerializable { teamType = (TeamType)t };
-			team.battlePlayers.Add(player);
-			battle.battleTeams.Add(team);
-		}
-		var map = new BattleMap();
-		for (int x = 0; x < 14; x++)
-			for (int z = 0; z < 3; z++) map.SetTile(new HexCoordinates(x, z, x == 5 && z == 1 ? 3 : 0));
-		sim = new BattleSimulation(battle, rules, map, new SimulationSettings(), null);
-		sim.StartBattle();
-		for (int i = 0; i < 20 && sim.battleData.levelPhase != BattleSerializable.LevelPhaseType.DEPLOYMENT; i++) sim.Tick(50);
-		Assert.True(sim.DeployUnit(0, new HexCoordinates(1, 1), DirectionUtility.sideHexagonDirections.east));
-		Assert.True(sim.DeployUnit(1, new HexCoordinates(12, 1), DirectionUtility.sideHexagonDirections.west));
-	}
-
-	public void Dispose()
-	{
-		if (Directory.Exists(root)) Directory.Delete(root, true);
+		battle = new SmallBattle(rules, 14, new[] { new[] { JobUtility.JobEnum.SKIRMISHER }, new[] { JobUtility.JobEnum.SKIRMISHER } },
+			(x, z) => x == 5 && z == 1 ? 3 : 0);
+		battle.Deploy(0, 1, DirectionUtility.sideHexagonDirections.east);
+		battle.Deploy(1, 12, DirectionUtility.sideHexagonDirections.west);
+		sim = battle.sim;
 	}
 
 	/// <summary>Unit 0 uses its first ability eastwards: the cache lands on (2,1).</summary>
 	AbilityObjectSerializable HideCache()
 	{
-		Assert.True(sim.AddToMoveQueue(0, new Move(BattleUnitSerializable.UnitAction.ABILITYONE, 1, 0, DirectionUtility.sideHexagonDirections.east), true));
-		int ended = -1;
-		sim.TurnEnded += id => ended = id;
-		for (int i = 0; i < 200 && ended != 0; i++) sim.Tick(50);
+		battle.Turn(0, BattleUnitSerializable.UnitAction.ABILITYONE, 1);
 		return Assert.Single(sim.battleData.battleObjects.Values);
 	}
 

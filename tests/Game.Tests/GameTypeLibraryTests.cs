@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -6,29 +5,8 @@ using System.Linq;
 using Xunit;
 
 /// <summary>The custom rules library (Custom/ and Custom/Download/) in a fresh folder per test.</summary>
-public class GameTypeLibraryTests : IDisposable
+public class GameTypeLibraryTests : LibraryFolder
 {
-	readonly string root = Path.Combine(Path.GetTempPath(), "rules-" + Guid.NewGuid().ToString("N"));
-	readonly string savedRoot = GameTypeLibrary.RootOverride;
-	readonly bool savedUseDisk = GameTypeLibrary.UseDisk;
-
-	public GameTypeLibraryTests()
-	{
-		Directory.CreateDirectory(root);
-		GameTypeLibrary.RootOverride = root;
-		GameTypeLibrary.UseDisk = true;
-		GameTypeLibrary.Clear();
-	}
-
-	public void Dispose()
-	{
-		GameTypeLibrary.RootOverride = savedRoot;
-		GameTypeLibrary.UseDisk = savedUseDisk;
-		GameTypeLibrary.Clear();
-		MapLibrary.Clear();
-		Directory.Delete(root, true);
-	}
-
 	static GameTypePackage Package(string name, string path, string lua)
 	{
 		return new GameTypePackage(name, "", "", new Dictionary<string, string> { { path, lua } });

@@ -1,33 +1,11 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
 
 /// <summary>The maps: packaged ones (StreamingAssets/Maps beside the program) and Custom/Maps/ in a fresh folder per test.</summary>
-public class MapLibraryTests : IDisposable
+public class MapLibraryTests : LibraryFolder
 {
-	readonly string root = Path.Combine(Path.GetTempPath(), "maps-" + Guid.NewGuid().ToString("N"));
-	readonly string savedRoot = GameTypeLibrary.RootOverride;
-	readonly bool savedUseDisk = GameTypeLibrary.UseDisk;
-
-	public MapLibraryTests()
-	{
-		Directory.CreateDirectory(root);
-		GameTypeLibrary.RootOverride = root;
-		GameTypeLibrary.UseDisk = true;
-		GameTypeLibrary.Clear();
-	}
-
-	public void Dispose()
-	{
-		GameTypeLibrary.RootOverride = savedRoot;
-		GameTypeLibrary.UseDisk = savedUseDisk;
-		GameTypeLibrary.Clear();
-		MapLibrary.Clear();
-		Directory.Delete(root, true);
-	}
-
 	static HexCellDataList Map(string name, params int[][] tiles)
 	{
 		var map = new HexCellDataList(tiles.Select(t => new HexCellData {

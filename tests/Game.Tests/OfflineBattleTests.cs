@@ -5,6 +5,7 @@ using System.Linq;
 using Xunit;
 using UnitAction = BattleUnitSerializable.UnitAction;
 using Phase = BattleSerializable.LevelPhaseType;
+using Facing = DirectionUtility.sideHexagonDirections;
 
 public class OfflineBattleTests : IClassFixture<OfflineBattleTests.Finished>
 {
@@ -101,39 +102,23 @@ public class OfflineBattleTests : IClassFixture<OfflineBattleTests.Finished>
 	[Fact]
 	public void DamageAndAKillAreCreditedToTheUnitThatDealtThemAndAHealIsNoDamage()
 	{
-		GameSettings rules = new GameSettings().Load();
 		// Unit 0, a skirmisher, against unit 1, a priest, and unit 2, a mage.
-		var battleData = new BattleSerializable { battleTeams = new List<BattleTeamSerializable>() };
-		JobUtility.JobEnum[][] jobs = { new[] { JobUtility.JobEnum.SKIRMISHER }, new[] { JobUtility.JobEnum.PRIEST, JobUtility.JobEnum.MAGE } };
-		int unitId = 0;
-		for (int t = 0; t < 2; t++) {
-			var player = new BattlePlayerSerializable(t, "P" + t);
-			foreach (JobUtility.JobEnum job in jobs[t])
-				player.units.Add(new BattleUnitSerializable { unitId = unitId++, job = job, gender = GenderUtility.GenderEnum.MALE });
-			var team = new BattleTeamSerializable { teamType = (TeamUtility.TeamType)t };
-			team.battlePlayers.Add(player);
-			battleData.battleTeams.Add(team);
-		}
-		var map = new BattleMap();
-		for (int x = 0; x < 6; x++)
-			for (int z = 0; z < 3; z++) map.SetTile(new HexCoordinates(x, z, 0));
-		var sim = new BattleSimulation(battleData, rules, map, new SimulationSettings(), null);
-		sim.StartBattle();
-		for (int i = 0; i < 20 && sim.battleData.levelPhase != Phase.DEPLOYMENT; i++) sim.Tick(50);
+		var fight = new SmallBattle(new GameSettings().Load(), 6, new[] {
+			new[] { JobUtility.JobEnum.SKIRMISHER }, new[] { JobUtility.JobEnum.PRIEST, JobUtility.JobEnum.MAGE } });
 		// In a row, in turn order priest, skirmisher, mage; the priest faces the skirmisher, so its hit is no flank.
-		Assert.True(sim.DeployUnit(1, new HexCoordinates(2, 1), DirectionUtility.sideHexagonDirections.west));
-		Assert.True(sim.DeployUnit(0, new HexCoordinates(1, 1), DirectionUtility.sideHexagonDirections.east));
-		Assert.True(sim.DeployUnit(2, new HexCoordinates(3, 1), DirectionUtility.sideHexagonDirections.west));
-		Dictionary<int, BattleUnitSerializable> units = sim.battleData.battleUnits;
+		fight.Deploy(1, 2, Facing.west);
+		fight.Deploy(0, 1, Facing.east);
+		fight.Deploy(2, 3, Facing.west);
+		Dictionary<int, BattleUnitSerializable> units = fight.sim.battleData.battleUnits;
 		units[1].health = 10;
 		units[2].health = 75;
 
-		Turn(sim, 1, UnitAction.ABILITYTWO);   // Greater Heal (20) on the mage: 5 of it fits under 80
-		Turn(sim, 0, UnitAction.ABILITYONE);   // Attack (15) on the priest, who has 10 left
+		fight.Turn(1, UnitAction.ABILITYTWO, 1);   // Greater Heal (20) on the mage: 5 of it fits under 80
+		fight.Turn(0, UnitAction.ABILITYONE, 1);   // Attack (15) on the priest, who has 10 left
 		Assert.Equal(80f, units[2].health);
 		Assert.Equal(0f, units[1].health);
 
-		SerializableDictionary<int, ScoreEntry> board = sim.battleData.scoreboard.unitData;
+		SerializableDictionary<int, ScoreEntry> board = fight.sim.battleData.scoreboard.unitData;
 		var hit = Assert.Single(board[0].damageHistory);
 		Assert.Equal((0, 1, AbilityUtility.DamageOriginType.ATTACK), (hit.Key.attackerId, hit.Key.defenderId, hit.Key.damageOrigin.originType));
 		Assert.Equal((10f, 5f), (hit.Value.damage, hit.Value.overflowDamage));
@@ -141,17 +126,5 @@ public class OfflineBattleTests : IClassFixture<OfflineBattleTests.Finished>
 		Assert.Empty(board[1].damageHistory);
 		Assert.Empty(board[2].damageHistory);
 		Assert.Empty(board[2].kills);
-	}
-
-	/// <summary>Queues the unit's move one tile east and ticks until its turn has ended.</summary>
-	static void Turn(BattleSimulation sim, int unitId, UnitAction action)
-	{
-		Assert.True(sim.AddToMoveQueue(unitId, new Move(action, 1, 0, DirectionUtility.sideHexagonDirections.east), true));
-		int ended = -1;
-		Action<int> done = id => ended = id;
-		sim.TurnEnded += done;
-		for (int i = 0; i < 200 && ended != unitId; i++) sim.Tick(50);
-		sim.TurnEnded -= done;
-		Assert.Equal(unitId, ended);
 	}
 }

@@ -58,44 +58,12 @@ public class ScriptedContentTests
 	}
 
 	/// <summary>Units 0 (red) and 1 (blue) deployed on a flat 8x3 board, facing each other.</summary>
-	sealed class Fight
+	static SmallBattle Fight(GameSettings rules, string jobA, string jobB, int xA, int xB)
 	{
-		public readonly BattleSimulation sim;
-
-		public Fight(GameSettings rules, string jobA, string jobB, int xA, int xB)
-		{
-			var battle = new BattleSerializable { battleTeams = new List<BattleTeamSerializable>() };
-			string[] jobs = { jobA, jobB };
-			for (int t = 0; t < 2; t++) {
-				var player = new BattlePlayerSerializable(t, "P" + t);
-				player.units.Add(new BattleUnitSerializable { unitId = t, job = Job(rules, jobs[t]), gender = GenderUtility.GenderEnum.MALE });
-				var team = new BattleTeamSerializable { teamType = (TeamUtility.TeamType)t };
-				team.battlePlayers.Add(player);
-				battle.battleTeams.Add(team);
-			}
-			var map = new BattleMap();
-			for (int x = 0; x < 8; x++)
-				for (int z = 0; z < 3; z++) map.SetTile(new HexCoordinates(x, z, 0));
-			sim = new BattleSimulation(battle, rules, map, new SimulationSettings(), null);
-			sim.StartBattle();
-			for (int i = 0; i < 20 && sim.battleData.levelPhase != BattleSerializable.LevelPhaseType.DEPLOYMENT; i++) sim.Tick(50);
-			Assert.True(sim.DeployUnit(0, new HexCoordinates(xA, 1), DirectionUtility.sideHexagonDirections.east));
-			Assert.True(sim.DeployUnit(1, new HexCoordinates(xB, 1), DirectionUtility.sideHexagonDirections.west));
-		}
-
-		public BattleUnitSerializable Unit(int id) { return sim.battleData.battleUnits[id]; }
-
-		/// <summary>Queues the unit's move and ticks until its turn has ended.</summary>
-		public void Turn(int unitId, UnitAction action, int x = 0)
-		{
-			Assert.True(sim.AddToMoveQueue(unitId, new Move(action, (sbyte)x, 0, DirectionUtility.sideHexagonDirections.east), true));
-			int ended = -1;
-			Action<int> done = id => ended = id;
-			sim.TurnEnded += done;
-			for (int i = 0; i < 200 && ended != unitId; i++) sim.Tick(50);
-			sim.TurnEnded -= done;
-			Assert.Equal(unitId, ended);
-		}
+		var fight = new SmallBattle(rules, 8, new[] { new[] { Job(rules, jobA) }, new[] { Job(rules, jobB) } });
+		fight.Deploy(0, xA, DirectionUtility.sideHexagonDirections.east);
+		fight.Deploy(1, xB, DirectionUtility.sideHexagonDirections.west);
+		return fight;
 	}
 
 	[Fact]
@@ -114,7 +82,7 @@ public class ScriptedContentTests
 	[Fact]
 	public void AbilitiesDamageAndHealAndAPassiveHookChangesTheHit()
 	{
-		var fight = new Fight(Rules(new CollectingLuaLog()), "TESTER", "TESTER", 1, 2);
+		var fight = Fight(Rules(new CollectingLuaLog()), "TESTER", "TESTER", 1, 2);
 		fight.Turn(0, UnitAction.ABILITYONE, 1);
 		// 30 from the strike, less 10 from the defender's guard passive.
 		Assert.Equal(80f, fight.Unit(1).health);
@@ -128,7 +96,7 @@ public class ScriptedContentTests
 	{
 		GameSettings rules = Rules(new CollectingLuaLog());
 		var hex = (EffectUtility.EffectEnum)rules.Content.Id(RulesContent.EFFECT, "HEX");
-		var fight = new Fight(rules, "TESTER", "TESTER", 1, 2);
+		var fight = Fight(rules, "TESTER", "TESTER", 1, 2);
 		Func<int> hexes = () => fight.Unit(1).debuffs.TryGetValue(hex, out var list) ? list.Count : 0;
 		fight.Turn(0, UnitAction.ABILITYTHREE, 1);
 		Assert.Equal(1, hexes());
@@ -142,7 +110,7 @@ public class ScriptedContentTests
 	[Fact]
 	public void AProjectileFliesOnItsOwnersTurnsAndHitsTheUnitInItsPath()
 	{
-		var fight = new Fight(Rules(new CollectingLuaLog()), "TESTER", "TESTER", 1, 5);
+		var fight = Fight(Rules(new CollectingLuaLog()), "TESTER", "TESTER", 1, 5);
 		fight.Turn(0, UnitAction.ABILITYFOUR, 1);
 		var bolt = Assert.IsType<LuaObject>(Assert.Single(fight.sim.battleData.battleObjects.Values));
 		Assert.Equal(3, bolt.gridX);
@@ -156,7 +124,7 @@ public class ScriptedContentTests
 	[Fact]
 	public void ATrapHitsTheUnitThatStepsOnIt()
 	{
-		var fight = new Fight(Rules(new CollectingLuaLog()), "TRAPPER", "TESTER", 1, 3);
+		var fight = Fight(Rules(new CollectingLuaLog()), "TRAPPER", "TESTER", 1, 3);
 		fight.Turn(0, UnitAction.ABILITYFOUR, 1);
 		var snare = Assert.Single(fight.sim.battleData.battleObjects.Values);
 		Assert.Equal(2, snare.gridX);
