@@ -152,7 +152,8 @@ public class UnitLua
 
     public MoveLua premove { get { return MoveLua.Of(unit.premove); } }
     public MoveLua lastAction { get { return MoveLua.Of(unit.lastAction); } }
-    public MoveLua channeledMove { get { return MoveLua.Of(unit.channeledMove); } }
+    // The move a channel began with is kept on the channelling ability (AbilityInstance.channel).
+    public MoveLua channeledMove { get { var c = unit.currentlyChanneledAbility(); return MoveLua.Of(c == null ? null : c.Item2.channel.Item2); } }
 
     /// <summary>One of the unit's abilities, 1-4, or 5 for the ultimate. Nil if empty.</summary>
     public AbilityLua ability(int slot)

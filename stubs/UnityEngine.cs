@@ -78,16 +78,11 @@ namespace UnityEngine {
 		public float r;
 		public float g;
 		public float b;
-		public float a;
 
-		/// <summary>
-		/// Alpha is 1.
-		/// </summary>
 		public Color(float r, float g, float b) {
 			this.r = r;
 			this.g = g;
 			this.b = b;
-			this.a = 1f;
 		}
 
 		/// <summary>
@@ -95,9 +90,7 @@ namespace UnityEngine {
 		/// </summary>
 		public static Color Lerp(Color a, Color b, float t) {
 			t = Mathf.Clamp01(t);
-			Color color = new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t);
-			color.a = a.a + (b.a - a.a) * t;
-			return color;
+			return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t);
 		}
 	}
 
