@@ -1308,7 +1308,7 @@ public class BattleSerializable : TyrantSerializable
         }
         // A blinking unit skips collisions; RefreshPositionMap also leaves it out of
         // playerPositions, so other units pass through it too.
-        if (es is BattleUnitSerializable && ((BattleUnitSerializable)es).buffs.ContainsKey(EffectUtility.EffectEnum.BLINKING))
+        if (es is BattleUnitSerializable && ((BattleUnitSerializable)es).buffs.TryGetValue(EffectUtility.EffectEnum.BLINKING, out var blinks) && blinks.Count > 0)
         {
             return false;
         }
@@ -1583,13 +1583,14 @@ public class BattleSerializable : TyrantSerializable
         {
             var position = Vector3.Lerp(startWorldPos, endWorldPos, (float)i / distance);
             startTileHighest = this.map.GetHighestTile(HexCoordinates.FromPosition(position));
-            // The line is cut at the first tile that is off the board or out of height range, and
-            // what was gathered up to there is returned.
+            // The line is cut at the first tile that is off the board or out of height range of the
+            // tile before it, and what was gathered up to there is returned.
             if (!this.map.Contains(startTileHighest) || !this.TileHeightOkay(previousHeight, startTileHighest, jump, fall))
             {
                 return returnTiles;
             }
             returnTiles.Add(this.map.GetHighestTile(HexCoordinates.FromPosition(position)));
+            previousHeight = startTileHighest;
         }
         returnTiles.Add(endTile);
         return returnTiles;
@@ -1681,7 +1682,7 @@ public class BattleSerializable : TyrantSerializable
         // like a dead one.
         bool stealthed = es is BattleUnitSerializable
             && ((BattleUnitSerializable)es).health > 0
-            && ((BattleUnitSerializable)es).buffs.ContainsKey(EffectUtility.EffectEnum.BLINKING);
+            && ((BattleUnitSerializable)es).buffs.TryGetValue(EffectUtility.EffectEnum.BLINKING, out var blinks) && blinks.Count > 0;
         // Objects are always placed; a unit is placed only while alive and not blinking, so dead
         // units and blinking units never block or collide.
         if (es is AbilityObjectSerializable || (es is BattleUnitSerializable && ((BattleUnitSerializable)es).health > 0 && !stealthed))

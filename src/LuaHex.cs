@@ -52,7 +52,7 @@ public class LuaHex
     public static HexCoordinates @new(int x, int z) { return new HexCoordinates(x, z); }
 
     public static int distance(HexCoordinates a, HexCoordinates b) { return HexCoordinates.DistanceBetweenTwoCoordinates(Need(a, "distance"), Need(b, "distance")); }
-    public static int heightBetween(HexCoordinates a, HexCoordinates b) { return HexCoordinates.HeightBetweenTwoCoordinates(Need(a, "heightBetween"), Need(b, "heightBetween")); }
+    public static int heightBetween(HexCoordinates a, HexCoordinates b) { return HexCoordinates.HeightBetweenTwoCoordinates(Need(b, "heightBetween"), Need(a, "heightBetween")); }
 
     public static HexCoordinates neighbor(HexCoordinates a, int direction) { return HexCoordinates.GetNeighborCoords(Need(a, "neighbor"), (DirectionUtility.sideHexagonDirections)direction); }
     public static HexCoordinates neighborAt(HexCoordinates a, int direction, int n) { return HexCoordinates.GetNeighborCoords(Need(a, "neighborAt"), (DirectionUtility.sideHexagonDirections)direction, n); }

@@ -113,7 +113,7 @@ public class Move : TyrantSerializable
     public HexCoordinates GhostStepFrom(HexCoordinates from)
     {
         // Adds the stored displacement to from, e.g. from (3,5) with displacement (-1,2) gives
-        // (2,4).
+        // (2,7).
         return moveDirection.newHexCoordinates(from);
     }
 
