@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using GameCommons.Lua;
 using MoonSharp.Interpreter;
 using Xunit;
@@ -24,5 +25,24 @@ public class ScriptApiTests
 			Assert.Equal(2, probe.Call("h", low, high).Number);
 			Assert.Equal(-2, probe.Call("h", high, low).Number);
 		}
+	}
+
+	[Fact]
+	public void AUnitsChanneledMoveIsTheMoveItsChannelBeganWith()
+	{
+		// Laid over the base content: the skirmisher's Roll channels, and its cast notes what the unit reports.
+		var files = new Dictionary<string, string> {
+			{ "abilities/roll.lua", "return { channel = 2, minCastRange = 1, maxCastRange = 1, onCast = function(self, battle, move) self.vars.seen = self.unit.channeledMove.action end }" },
+		};
+		GameSettings rules = new GameSettings().Load();
+		rules.Content = RulesContent.LoadUncached(ContentSource.Base.Overlay("test", ContentSource.FromFiles("test", files, null)), new CollectingLuaLog());
+		rules.Refreshmaps();
+		var fight = new SmallBattle(rules, 6, new[] { new[] { JobUtility.JobEnum.SKIRMISHER }, new[] { JobUtility.JobEnum.PRIEST } });
+		fight.Deploy(0, 1, DirectionUtility.sideHexagonDirections.east);
+		fight.Deploy(1, 4, DirectionUtility.sideHexagonDirections.west);
+
+		fight.Turn(0, BattleUnitSerializable.UnitAction.ABILITYTHREE, 1);
+		LuaState state = ((ILuaScripted)fight.Unit(0).abilityThree).State;
+		Assert.Equal((double)BattleUnitSerializable.UnitAction.ABILITYTHREE, state.vars.Single(v => v.name == "seen").number);
 	}
 }
