@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using GameCommons.Lua;
 using Xunit;
 using UnitAction = BattleUnitSerializable.UnitAction;
 using Facing = DirectionUtility.sideHexagonDirections;
@@ -29,9 +28,7 @@ public class BattleRulesTests
 			{ "abilities/roll.lua", "return { maxCastRange = 0, onCast = function(self, battle, move) battle:addBuff(self.unit, 'BLINKING', nil) end }" },
 			{ "effects/blinking.lua", "return { isTimed = true, timer = 2 }" },
 		};
-		GameSettings rules = new GameSettings().Load();
-		rules.Content = RulesContent.LoadUncached(ContentSource.Base.Overlay("test", ContentSource.FromFiles("test", files, null)), new CollectingLuaLog());
-		rules.Refreshmaps();
+		GameSettings rules = SmallBattle.RulesWith(files);
 		var fight = new SmallBattle(rules, 6, new[] { new[] { JobUtility.JobEnum.SKIRMISHER }, new[] { JobUtility.JobEnum.PRIEST } });
 		fight.Deploy(0, 1, Facing.east);
 		fight.Deploy(1, 4, Facing.west);

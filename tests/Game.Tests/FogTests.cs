@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using GameCommons.Lua;
 using Xunit;
 using TeamType = TeamUtility.TeamType;
 
@@ -25,9 +24,7 @@ public class FogTests : TempFolder
 	/// <summary>Red unit 0 at (1,1) facing east, blue unit 1 at (12,1) facing west; (5,1) is 3 high.</summary>
 	public FogTests()
 	{
-		GameSettings rules = new GameSettings().Load();
-		rules.Content = RulesContent.LoadUncached(ContentSource.Base.Overlay("test", ContentSource.FromFiles("test", FILES, null)), new CollectingLuaLog());
-		rules.Refreshmaps();
+		GameSettings rules = SmallBattle.RulesWith(FILES);
 		battle = new SmallBattle(rules, 14, new[] { new[] { JobUtility.JobEnum.SKIRMISHER }, new[] { JobUtility.JobEnum.SKIRMISHER } },
 			(x, z) => x == 5 && z == 1 ? 3 : 0);
 		battle.Deploy(0, 1, DirectionUtility.sideHexagonDirections.east);

@@ -34,9 +34,7 @@ public class ScriptApiTests
 		var files = new Dictionary<string, string> {
 			{ "abilities/roll.lua", "return { channel = 2, minCastRange = 1, maxCastRange = 1, onCast = function(self, battle, move) self.vars.seen = self.unit.channeledMove.action end }" },
 		};
-		GameSettings rules = new GameSettings().Load();
-		rules.Content = RulesContent.LoadUncached(ContentSource.Base.Overlay("test", ContentSource.FromFiles("test", files, null)), new CollectingLuaLog());
-		rules.Refreshmaps();
+		GameSettings rules = SmallBattle.RulesWith(files);
 		var fight = new SmallBattle(rules, 6, new[] { new[] { JobUtility.JobEnum.SKIRMISHER }, new[] { JobUtility.JobEnum.PRIEST } });
 		fight.Deploy(0, 1, DirectionUtility.sideHexagonDirections.east);
 		fight.Deploy(1, 4, DirectionUtility.sideHexagonDirections.west);

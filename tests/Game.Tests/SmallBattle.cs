@@ -30,6 +30,15 @@ sealed class SmallBattle
 		for (int i = 0; i < 20 && sim.battleData.levelPhase != BattleSerializable.LevelPhaseType.DEPLOYMENT; i++) sim.Tick(50);
 	}
 
+	/// <summary>The default rules with these files laid over the base content, as a rules package is laid (GameTypeLibrary.Content).</summary>
+	public static GameSettings RulesWith(Dictionary<string, string> files)
+	{
+		GameSettings rules = new GameSettings().Load();
+		rules.Content = RulesContent.LoadUncached(ContentSource.Base.Overlay("test", ContentSource.FromFiles("test", files, null)), new GameCommons.Lua.CollectingLuaLog());
+		rules.Refreshmaps();
+		return rules;
+	}
+
 	public BattleUnitSerializable Unit(int id) { return sim.battleData.battleUnits[id]; }
 
 	/// <summary>Deploys the unit on the board's middle row.</summary>
