@@ -58,29 +58,16 @@ namespace GameCommons.CustomContent {
 					}
 					string prefix = unwrapFolder ? WrappingFolder(entries.Select(e => Slashed(e.FullName)).ToList(), rules.ManifestName) : "";
 
-					// Every limit is checked on the sizes the archive declares before anything is unpacked.
 					var accepted = new List<KeyValuePair<string, ZipArchiveEntry>>();
-					long total = 0;
-					bool refused = false;
 					foreach (ZipArchiveEntry entry in entries) {
 						string path = Slashed(entry.FullName);
 						if (!path.StartsWith(prefix, StringComparison.Ordinal)) continue;
 						path = path.Substring(prefix.Length);
-						string lower = path.ToLowerInvariant();
-						if (rules.Classify(lower) != PathVerdict.Accept) continue;
-						long limit = rules.MaxBytesFor(lower);
-						if (entry.Length > limit) {
-							problems.Add(path + " is " + Kb(entry.Length) + ", over the " + Kb(limit) + " limit");
-							refused = true;
-						}
-						total += entry.Length;
+						if (rules.Classify(path.ToLowerInvariant()) != PathVerdict.Accept) continue;
 						accepted.Add(new KeyValuePair<string, ZipArchiveEntry>(path, entry));
 					}
-					if (total > rules.MaxTotalBytes) {
-						problems.Add("its files hold " + Kb(total) + " together, over the " + Kb(rules.MaxTotalBytes) + " limit");
-						refused = true;
-					}
-					if (refused) return null;
+					// Every limit is checked on the sizes the archive declares before anything is unpacked.
+					if (OverLimits(accepted.Select(file => new KeyValuePair<string, long>(file.Key, file.Value.Length)), rules, problems)) return null;
 
 					// Unpacked no further than the limits, whatever sizes the archive claimed.
 					var files = new List<KeyValuePair<string, byte[]>>();
@@ -115,30 +102,16 @@ namespace GameCommons.CustomContent {
 			all.Sort(StringComparer.Ordinal);
 
 			var accepted = new List<KeyValuePair<string, string>>();
-			long total = 0;
-			bool refused = false;
 			foreach (string file in all) {
 				string path = Slashed(Path.GetFullPath(file).Substring(root.Length + 1));
-				string lower = path.ToLowerInvariant();
-				if (rules.Classify(lower) != PathVerdict.Accept) continue;
+				if (rules.Classify(path.ToLowerInvariant()) != PathVerdict.Accept) continue;
 				if (accepted.Count == rules.MaxFiles) {
 					problems.Add("it has more than " + rules.MaxFiles + " files");
 					return null;
 				}
-				long length = new FileInfo(file).Length;
-				long limit = rules.MaxBytesFor(lower);
-				if (length > limit) {
-					problems.Add(path + " is " + Kb(length) + ", over the " + Kb(limit) + " limit");
-					refused = true;
-				}
-				total += length;
 				accepted.Add(new KeyValuePair<string, string>(path, file));
 			}
-			if (total > rules.MaxTotalBytes) {
-				problems.Add("its files hold " + Kb(total) + " together, over the " + Kb(rules.MaxTotalBytes) + " limit");
-				refused = true;
-			}
-			if (refused) return null;
+			if (OverLimits(accepted.Select(file => new KeyValuePair<string, long>(file.Key, new FileInfo(file.Value).Length)), rules, problems)) return null;
 
 			var files = new List<KeyValuePair<string, byte[]>>();
 			foreach (KeyValuePair<string, string> file in accepted) files.Add(new KeyValuePair<string, byte[]>(file.Key, File.ReadAllBytes(file.Value)));
@@ -165,6 +138,25 @@ namespace GameCommons.CustomContent {
 		/// <summary>A size for messages, in whole kilobytes rounded up ("8,193 KB"), the same on every machine.</summary>
 		public static string Kb(long bytes) {
 			return ((bytes + 1023) / 1024).ToString("N0", CultureInfo.InvariantCulture) + " KB";
+		}
+
+		/// <summary>Each accepted file (path → size) against its own limit, then all of them against the total; true, with the reasons in problems, when any is over.</summary>
+		private static bool OverLimits(IEnumerable<KeyValuePair<string, long>> sizes, ArchiveRules rules, List<string> problems) {
+			long total = 0;
+			bool refused = false;
+			foreach (KeyValuePair<string, long> file in sizes) {
+				long limit = rules.MaxBytesFor(file.Key.ToLowerInvariant());
+				if (file.Value > limit) {
+					problems.Add(file.Key + " is " + Kb(file.Value) + ", over the " + Kb(limit) + " limit");
+					refused = true;
+				}
+				total += file.Value;
+			}
+			if (total > rules.MaxTotalBytes) {
+				problems.Add("its files hold " + Kb(total) + " together, over the " + Kb(rules.MaxTotalBytes) + " limit");
+				refused = true;
+			}
+			return refused;
 		}
 
 		private static bool IsFolder(string name) {
