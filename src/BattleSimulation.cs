@@ -379,8 +379,11 @@ public class BattleSimulation
 			minimumMoveTimerMax *= 4;
 			minimumMoveTimer = minimumMoveTimerMax;
 			// Run once more so a unit dead at the win still has its death recorded before the
-			// phase locks at END.
-			ChooseMoveFlow();
+			// phase locks at END; a living unit would only wait there, taking time damage.
+			if (ActiveUnit.health <= 0)
+			{
+				ChooseMoveFlow();
+			}
 			BattleWon?.Invoke();
 			battleData.levelPhase = BattleSerializable.LevelPhaseType.END;
 			return true;

@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+using Phase = BattleSerializable.LevelPhaseType;
+
+/// <summary>The start program's online battle (OnlineGame): two networked clients with their BattleNetPeers and the server stand-in.</summary>
+public class OnlineBattleTests : TempFolder
+{
+	OnlineGame Game()
+	{
+		return OnlineGame.Create(new GameSettings().Load(), MapLibrary.BuiltIn.Single(m => m.Name == "arena").Load(), BotDifficulty.NORMAL, root);
+	}
+
+	const string TimeDeath = "flagging for server death";
+
+	string DebugLog(string gameName)
+	{
+		return File.ReadAllText(Path.Combine(root, gameName, "debug.log"));
+	}
+
+	static void PlayUntil(OnlineGame game, Func<bool> until)
+	{
+		for (int frame = 0; frame < 5000 && !until(); frame++) game.Run(1);
+		Assert.True(until());
+	}
+
+	[Fact]
+	public void BothClientsEndAsTheServerWithTheTimeDamageDeathsItReports()
+	{
+		OnlineGame game = Game();
+		PlayUntil(game, () => game.server.sim.battleData.levelPhase == Phase.PRECHOOSEMOVE);
+		// Client 1's player stops once deployed: its units wait out their turns, so time damage,
+		// which only the server deals in full, kills the ones the other team leaves standing.
+		game.clients[0].bots.bots.Clear();
+
+		Assert.True(game.Run(40000));
+		BattleSerializable server = game.server.sim.battleData;
+		// the server's time damage killed, the clients' own never did
+		Assert.Contains(TimeDeath, DebugLog("server"));
+		for (int c = 0; c < game.clients.Count; c++) {
+			Assert.DoesNotContain(TimeDeath, DebugLog("client " + (c + 1)));
+			Assert.Equal(OfflineGame.Winner(server), game.clients[c].Winner());
+			Assert.Equal(server.BuildSyncSummary(), game.clients[c].sim.battleData.BuildSyncSummary());
+		}
+	}
+
+	[Fact]
+	public void AClientWhosePredictionTheServerOverrulesRollsBackToThatTurnAndEndsAsTheServer()
+	{
+		OnlineGame game = Game();
+		BattleSimulation server = game.server.sim, client = game.clients[0].sim;
+		// On to the moment before a turn of one of client 1's units that has its move queued.
+		PlayUntil(game, () => server.battleData.levelPhase == Phase.POSTMOVE && client.battleData.levelPhase == Phase.POSTMOVE
+			&& client.battleData.battleUnits[client.battleData.unitTurnOrder[1]] is BattleUnitSerializable next
+			&& next.premove != null && client.battleData.GetPlayerFromUnit(next.unitId).playerId == 0);
+		int turn = client.battleData.turnCounter;
+		int unitId = client.battleData.unitTurnOrder[1];
+		// The client plays that turn first, on its own prediction.
+		game.clients[0].PlayUntil(() => client.localActivations.ContainsKey(turn));
+		Assert.True(client.localActivations[turn].predicted);
+		string predicted = client.localActivations[turn].syncSummary;
+		// The server takes another move for the unit.
+		BattleUnitSerializable unit = server.battleData.battleUnits[unitId];
+		Assert.True(server.AddToMoveQueue(unitId, new Move(BattleUnitSerializable.UnitAction.SKIP, new MoveDirection(unit.hexDirection)), true));
+		for (int frame = 0; frame < 200 && !server.localActivations.ContainsKey(turn); frame++) game.server.Tick(Program.FRAME_MILLISECONDS);
+		Assert.NotEqual(predicted, server.localActivations[turn].syncSummary);
+
+		Assert.Equal(1, client.rollbackCount);
+		Assert.Equal(turn, client.rollbackTurn);
+		Assert.Equal(server.localActivations[turn].syncSummary, client.localActivations[turn].syncSummary);
+		Assert.Equal(BattleUnitSerializable.UnitAction.SKIP, client.localActivations[turn].premove.action);
+		Assert.True(game.Run(20000));
+		Assert.Equal(server.battleData.BuildSyncSummary(), client.battleData.BuildSyncSummary());
+	}
+}
