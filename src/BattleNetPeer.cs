@@ -54,6 +54,11 @@ public class BattleNetPeer : IBattleNetPeer
 	{
 		serverDeathTurns[unitId] = turn;
 		Receive(turn, () => sim.FlagServerDeath(unitId));
+		// a death that comes with no activation (time damage) overrules a prediction of that turn
+		// that the server's activation hasn't settled
+		if (sim.localActivations.TryGetValue(turn, out TurnActivation local) && local.predicted && !local.verified) {
+			sim.Rollback(turn);
+		}
 	}
 
 	private void Receive(int turn, Action word)

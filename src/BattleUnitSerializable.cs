@@ -504,6 +504,11 @@ public class BattleUnitSerializable : EntitySerializable
         ResetDamageModifiers();
 
         this.clientPremove = confirmedPremove;
+        // A held next-turn adjustment comes through a load without its unsaved list of new objects.
+        if (this.nextTurnAdjustment != null)
+        {
+            this.nextTurnAdjustment.newObjects ??= new List<Tuple<HexCoordinates, AbilityObjectSerializable>>();
+        }
         this.canMove = true;
         this.canAct = true;
         this.canBasicAttack = true;

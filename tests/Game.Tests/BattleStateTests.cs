@@ -75,6 +75,13 @@ public class BattleStateTests : TempFolder
 		copy.turnCounter++;
 		Assert.Equal(units, Units(battle));
 
+		// An ultimate's next-turn adjustment held over a copy still goes off on it.
+		int living = battle.battleUnits.Values.First(u => u.health > 0).unitId;
+		battle.battleUnits[living].nextTurnAdjustment = new NextTurnAdjustment { abilitySpot = 5, tileAdjustment = new TranslatorVector { force = new MoveDirection(0, 0) } };
+		copy = (BattleSerializable)battle.CreateCopy();
+		copy.InitAbilitiesAndPassives(); // as BattleSimulation.LoadState readies a state
+		Assert.NotEmpty(UltimateInstance.GoOffNow(copy, copy.battleUnits[living]));
+
 		string path = Path.Combine(root, "state.xml");
 		battle.Save(path);
 		BattleSerializable loaded = new BattleSerializable().Load(path);

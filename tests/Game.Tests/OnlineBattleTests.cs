@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 using Phase = BattleSerializable.LevelPhaseType;
+using Facing = DirectionUtility.sideHexagonDirections;
 
 /// <summary>The start program's online battle (OnlineGame): two networked clients with their BattleNetPeers and the server stand-in.</summary>
 public class OnlineBattleTests : TempFolder
@@ -60,16 +61,16 @@ public class OnlineBattleTests : TempFolder
 		game.clients[0].PlayUntil(() => client.localActivations.ContainsKey(turn));
 		Assert.True(client.localActivations[turn].predicted);
 		string predicted = client.localActivations[turn].syncSummary;
-		// The server takes another move for the unit.
-		BattleUnitSerializable unit = server.battleData.battleUnits[unitId];
-		Assert.True(server.AddToMoveQueue(unitId, new Move(BattleUnitSerializable.UnitAction.SKIP, new MoveDirection(unit.hexDirection)), true));
+		// The server takes another move for the unit: to face away from where the client has it face.
+		Facing away = client.battleData.battleUnits[unitId].hexDirection == Facing.east ? Facing.west : Facing.east;
+		Assert.True(server.AddToMoveQueue(unitId, new Move(BattleUnitSerializable.UnitAction.FACE, new MoveDirection(away)), true));
 		for (int frame = 0; frame < 200 && !server.localActivations.ContainsKey(turn); frame++) game.server.Tick(Program.FRAME_MILLISECONDS);
 		Assert.NotEqual(predicted, server.localActivations[turn].syncSummary);
 
 		Assert.Equal(1, client.rollbackCount);
 		Assert.Equal(turn, client.rollbackTurn);
 		Assert.Equal(server.localActivations[turn].syncSummary, client.localActivations[turn].syncSummary);
-		Assert.Equal(BattleUnitSerializable.UnitAction.SKIP, client.localActivations[turn].premove.action);
+		Assert.Equal(away, client.battleData.battleUnits[unitId].hexDirection);
 		Assert.True(game.Run(20000));
 		Assert.Equal(server.battleData.BuildSyncSummary(), client.battleData.BuildSyncSummary());
 	}
