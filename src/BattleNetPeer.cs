@@ -90,9 +90,10 @@ public class BattleNetPeer : IBattleNetPeer
 	private void Check(int turn)
 	{
 		TurnActivation local = sim.localActivations[turn];
-		if (local.syncSummary == serverActivations[turn].syncSummary) {
-			local.verified = true;
-		} else if (local.predicted) {
+		if (Verify(local)) {
+			return;
+		}
+		if (local.predicted) {
 			sim.Rollback(turn);
 		} else {
 			sim.LogDebug("turn " + turn + " took the server's activation and still ends otherwise. PROBABLY A PROBLEM");
@@ -125,13 +126,18 @@ public class BattleNetPeer : IBattleNetPeer
 		return true;
 	}
 
+	// a local activation that ends as the server's is marked verified
+	private bool Verify(TurnActivation local)
+	{
+		local.verified = serverActivations.TryGetValue(local.turn, out TurnActivation server) && server.syncSummary == local.syncSummary;
+		return local.verified;
+	}
+
 	public void OnLocalActivation(TurnActivation activation)
 	{
 		// the server's word came first; a difference is left to its check, which can't roll back
 		// in the middle of this turn
-		if (serverActivations.TryGetValue(activation.turn, out TurnActivation server) && server.syncSummary == activation.syncSummary) {
-			activation.verified = true;
-		}
+		Verify(activation);
 	}
 
 	// the peer keeps only the server's word, which the replay after a rollback delivers again
