@@ -121,7 +121,7 @@ public class AdjustmentLua
     /// Reading gives nil when there is no vector; writing needs one to exist.
     /// </summary>
     public MoveDirection force { get { return adjustment.tileAdjustment == null ? null : adjustment.tileAdjustment.force; } set { adjustment.tileAdjustment.force = value; } }
-    public int moveType { get { return (int)adjustment.tileAdjustment.moveType; } set { adjustment.tileAdjustment.moveType = (MoveType)value; } }
+    public int moveType { get { return adjustment.tileAdjustment == null ? (int)MoveType.NONE : (int)adjustment.tileAdjustment.moveType; } set { adjustment.tileAdjustment.moveType = (MoveType)value; } }
     /// <summary>
     /// Nil when unset or not tier one. Assigning nil clears the facing; numbers are truncated to
     /// int before the enum cast.

@@ -503,7 +503,7 @@ public class BattleBot
             {
                 thinking = NextDecision(bs);
 
-                if (thinking == null) { return 0f; }
+                if (thinking == null) { return (float) watch.Elapsed.TotalMilliseconds; }
 
                 Begin(sim, thinking);
             }

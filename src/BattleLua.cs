@@ -647,11 +647,11 @@ public class BattleLua
     /// </summary>
     public void removeDebuffs(UnitLua unit, DynValue key)
     {
-        // Unlike spendDebuffs, a nil unit is not guarded here.
+        // As in spendDebuffs, a nil unit has nothing to remove.
         BattleUnitSerializable target = U(unit);
         EffectUtility.EffectEnum sort = LuaApi.EffectKey(key, "removeDebuffs");
 
-        if (!target.debuffs.TryGetValue(sort, out List<Effect> debuffs))
+        if (target == null || !target.debuffs.TryGetValue(sort, out List<Effect> debuffs))
         {
             return;
         }

@@ -690,6 +690,11 @@ public class BattleSerializable : TyrantSerializable
         // Ids up to the cap, minus any already in use, so they can never collide.
         this.availableSpellIds = this.MakeAvailableIds(SettingsConstants.MAX_PLAYERS * 32);
         this.availableEffectIds = this.MakeAvailableIds(SettingsConstants.MAX_PLAYERS * 32);
+        // The units' buffs and debuffs keep their ids through a load, so those ids are taken too.
+        foreach (var effect in this.battleUnits.Values.SelectMany(unit => unit.buffs.Values.Concat(unit.debuffs.Values)).SelectMany(effects => effects))
+        {
+            this.availableEffectIds.Remove(effect.effectId);
+        }
     }
 
     public void BindContext(
@@ -1060,7 +1065,9 @@ public class BattleSerializable : TyrantSerializable
                 foreach (var blob in restack)
                 {
                     var bus = this.battleUnits[blob];
-                    if (bus.storedTierOneAdjustments.ContainsKey(typeof(CollisionAdjustment).Name))
+                    // A unit that already took its tier-one adjustment in this mini event keeps the
+                    // collision for the next one, as UpdatableUnits leaves it out.
+                    if (bus.storedTierOneAdjustments.ContainsKey(typeof(CollisionAdjustment).Name) && !currentMiniEvent.tierOneAdjustments.ContainsKey(bus.unitId))
                     {
                         var adjustments = bus.storedTierOneAdjustments[typeof(CollisionAdjustment).Name];
                         if (adjustments.Count > 0)
@@ -1332,6 +1339,9 @@ public class BattleSerializable : TyrantSerializable
                 if (bus != null)
                 {
                     var ca = new CollisionAdjustment();
+                    // A vector to write the skid into, for a collision that waits for the next mini
+                    // event and so is processed by ApplyAdjustments.
+                    ca.tileAdjustment = new TranslatorVector();
                     ca.directionPreference = es.hexDirection;
                     ca.parent = bus;
                     bus.AddTierOneAdjustment(ca);
@@ -1419,11 +1429,10 @@ public class BattleSerializable : TyrantSerializable
 
     public HexCoordinates GetFirstAvailableFreeTile(HexCoordinates startPos, DirectionUtility.sideHexagonDirections defaultDirection)
     {
-        // The search starts on the given side and turns 60 degrees after each on-board neighbour
-        // that is taken or too high to reach.
+        // The search starts on the given side and turns 60 degrees after each side that is off the
+        // board, taken or too high to reach.
         var currentDirection = (int)defaultDirection;
-        // Only five sides are tried, so the sixth side from the start direction is never checked.
-        for (var i = 0; i < 5; i++)
+        for (var i = 0; i < 6; i++)
         {
             var curDir = (DirectionUtility.sideHexagonDirections)currentDirection;
             var neighborCoords = HexCoordinates.GetNeighborCoords(startPos, curDir);
@@ -1436,10 +1445,8 @@ public class BattleSerializable : TyrantSerializable
                 {
                     return neighborCoords;
                 }
-                // The direction only turns after an on-board neighbour, so an off-board side is
-                // tried again on the next pass.
-                currentDirection = (int)RotationUtility.ClampAngle(currentDirection + 60);
             }
+            currentDirection = (int)RotationUtility.ClampAngle(currentDirection + 60);
         }
         // Null means no tried neighbour was free and reachable.
         return null;
@@ -1510,10 +1517,8 @@ public class BattleSerializable : TyrantSerializable
         for (var i = 1; ; i++)
         {
             var position = Vector3.LerpUnclamped(startWorldPos, endWorldPos, (float)i / distance);
-            // This lerp factor is i minus a half-step, not (i - 0.5) / distance; it is kept as it
-            // stands.
-            var posToLookAt = Vector3.LerpUnclamped(startWorldPos, endWorldPos, i - (0.5f / distance));
-            var posForward = Vector3.LerpUnclamped(startWorldPos, endWorldPos, i + (0.5f / distance));
+            var posToLookAt = Vector3.LerpUnclamped(startWorldPos, endWorldPos, (i - 0.5f) / distance);
+            var posForward = Vector3.LerpUnclamped(startWorldPos, endWorldPos, (i + 0.5f) / distance);
             var nextPos = HexCoordinates.FromPosition(position);
             nextPos.startPoint = position;
             nextPos.endPoint = posForward;
@@ -1525,7 +1530,7 @@ public class BattleSerializable : TyrantSerializable
             if (!this.map.Contains(nextPos) && returnTiles.Count > minRange)
             {
                 // The tile before the exit ends where the exit tile's centre point lies.
-                returnTiles[i - 1].endPoint = position;
+                returnTiles[Math.Max(i - 2, 0)].endPoint = position;
                 break;
             }
         }
@@ -1621,8 +1626,8 @@ public class BattleSerializable : TyrantSerializable
         for (var i = 1; i <= distance; i++)
         {
             var position = Vector3.Lerp(startWorldPos, endWorldPos, (float)i / distance);
-            var posBeforeThis = Vector3.Lerp(startWorldPos, endWorldPos, i - (0.5f / distance));
-            var posAfterThis = Vector3.Lerp(startWorldPos, endWorldPos, i + (0.5f / distance));
+            var posBeforeThis = Vector3.Lerp(startWorldPos, endWorldPos, (i - 0.5f) / distance);
+            var posAfterThis = Vector3.Lerp(startWorldPos, endWorldPos, (i + 0.5f) / distance);
             previousHeight = HexCoordinates.FromPosition(position);
             previousHeight.startPoint = position;
             previousHeight.endPoint = position;
@@ -2110,7 +2115,7 @@ public class BattleSerializable : TyrantSerializable
         }
         foreach (var id in idsToRemove)
         {
-            this.battleObjects.Remove(id);
+            this.RemoveMapObject(id);
         }
     }
 

@@ -1316,6 +1316,7 @@ public class BattleSimulation
 			}
 			bus.clientPremove = null;
 			AddToPastEvents(unitId, BattleConstants.BATTLE_EVENTS.CLEAR_PREMOVE, null);
+			PremoveChanged?.Invoke(unitId);
 			return true;
 		}
 		return false;

@@ -304,12 +304,12 @@ public class EffectLua
     }
 
     /// <summary>
-    /// The effect sort the instance names (`Effect.effectType`).
+    /// The effect sort the instance names (`Effect.effectType`); set as looksLike is.
     /// </summary>
     public string effectType
     {
         get { return effect.effectType.ToString(); }
-        set { effect.effectType = LuaApi.EffectKey(DynValue.NewString(value), "effectType"); }
+        set { looksLike = value; }
     }
 
     /// <summary>

@@ -183,9 +183,8 @@ public static class LuaApi
     {
         if (type.IsEnum)
         {
-            // Numbers are truncated by the casts here, as in ToEnum.
-            if (value.Type == DataType.Number) return Enum.ToObject(type, (int)value.Number);
-            return Enum.Parse(type, value.String, true);
+            // As ToEnum takes it: a number, a name, or a key from the loaded content.
+            return typeof(LuaApi).GetMethod(nameof(ToEnum)).MakeGenericMethod(type).Invoke(null, BindingFlags.DoNotWrapExceptions, null, new object[] { value, what }, null);
         }
         if (type == typeof(float))  return (float)value.Number;
         if (type == typeof(int))    return (int)value.Number;

@@ -24,7 +24,8 @@ public class GameServer
 	{
 		peers.Add(peer);
 		peer.DeploymentSent += (unitId, at, facing) => sim.DeployUnit(unitId, at, facing);
-		peer.PremoveSent += (unitId, move) => sim.AddToMoveQueue(unitId, move, true);
+		// a null move is a cancelled one
+		peer.PremoveSent += (unitId, move) => { if (move == null) sim.CancelPremove(unitId, true); else sim.AddToMoveQueue(unitId, move, true); };
 	}
 
 	public void Tick(float milliseconds)

@@ -44,4 +44,52 @@ public class BattleRulesTests
 		// The blink ran out at its second turn end, so the next step takes its tile.
 		Assert.Equal(new List<int> { 0 }, positions[new HexCoordinates(3, 1)]);
 	}
+
+	[Fact]
+	public void AUnitPulledOntoItsCastersTileMakesTheCasterGiveWayOnTheNextMiniEvent()
+	{
+		// Laid over the base content: the skirmisher's Roll pulls the unit ahead onto the caster's tile.
+		var files = new Dictionary<string, string> {
+			{ "abilities/roll.lua", @"return { minCastRange = 1, maxCastRange = 1, onMiniExecute = function(self, battle, adj)
+				local me = adj.entity
+				local foe = battle:unitAt(Hex.add(me.pos, adj.force))
+				return battle:teleport(foe, Hex.vector(Hex.between(foe.pos, me.pos), MoveType.INSTANT, 0, 0), Collision.ALLOW) end }" },
+		};
+		var fight = new SmallBattle(SmallBattle.RulesWith(files), 6, new[] { new[] { JobUtility.JobEnum.SKIRMISHER }, new[] { JobUtility.JobEnum.PRIEST } });
+		fight.Deploy(0, 1, Facing.east);
+		fight.Deploy(1, 2, Facing.west);
+
+		fight.Turn(0, UnitAction.ABILITYTHREE, 1);
+		// The caster, pushed the way the pulled unit faces.
+		Assert.Equal(new[] { 0, 1 }, new[] { fight.Unit(0).gridX, fight.Unit(1).gridX });
+	}
+
+	[Fact]
+	public void AFreeTileIsSoughtRoundAllSixSidesPastTheBoardsEdge()
+	{
+		var bs = new SmallBattle(new GameSettings().Load(), 6, new[] {
+			new[] { JobUtility.JobEnum.SKIRMISHER }, new[] { JobUtility.JobEnum.PRIEST } }).sim.battleData;
+		// West and northwest of (0,1) are off the board: the search turns on to the northeast.
+		Assert.Equal(new HexCoordinates(0, 2), bs.GetFirstAvailableFreeTile(new HexCoordinates(0, 1), Facing.west));
+		// Round (2,1) every side is taken but the sixth from the start.
+		foreach (Facing taken in new[] { Facing.east, Facing.southeast, Facing.southwest, Facing.west, Facing.northwest })
+			bs.playerPositions[HexCoordinates.GetNeighborCoords(new HexCoordinates(2, 1), taken)] = new List<int> { 9 };
+		Assert.Equal(new HexCoordinates(2, 2), bs.GetFirstAvailableFreeTile(new HexCoordinates(2, 1), Facing.east));
+	}
+
+	[Fact]
+	public void ALinesTilesStartAndEndHalfwayToTheirNeighbours()
+	{
+		var bs = new SmallBattle(new GameSettings().Load(), 6, new[] {
+			new[] { JobUtility.JobEnum.SKIRMISHER }, new[] { JobUtility.JobEnum.PRIEST } }).sim.battleData;
+		System.Func<int, float> halfway = x => (HexCoordinates.ToWorldPosition(new HexCoordinates(x, 1)).x + HexCoordinates.ToWorldPosition(new HexCoordinates(x + 1, 1)).x) / 2;
+
+		List<HexCoordinates> line = bs.GetLineIgnoreEverything(new HexCoordinates(0, 1), new HexCoordinates(3, 1), Facing.east);
+		Assert.Equal(halfway(1), line[0].endPoint.x, 3);
+		Assert.Equal(halfway(1), line[1].startPoint.x, 3);
+		// The ray runs on past its second tile, to the board's edge.
+		List<HexCoordinates> ray = bs.GetInfiniteLineIgnoreEverything(new HexCoordinates(0, 1), new HexCoordinates(2, 1), Facing.east);
+		Assert.Equal(halfway(1), ray[1].startPoint.x, 3);
+		Assert.Equal(halfway(2), ray[1].endPoint.x, 3);
+	}
 }

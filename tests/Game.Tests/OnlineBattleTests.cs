@@ -74,4 +74,19 @@ public class OnlineBattleTests : TempFolder
 		Assert.True(game.Run(20000));
 		Assert.Equal(server.battleData.BuildSyncSummary(), client.battleData.BuildSyncSummary());
 	}
+
+	[Fact]
+	public void AMoveAClientCancelsIsCancelledOnTheServer()
+	{
+		OnlineGame game = Game();
+		BattleSimulation server = game.server.sim, client = game.clients[0].sim;
+		Func<BattleUnitSerializable> queued = () => client.battleData.battleUnits.Values.FirstOrDefault(u => u.premove != null
+			&& client.battleData.GetPlayerFromUnit(u.unitId).playerId == 0 && server.battleData.battleUnits[u.unitId].premove != null
+			&& u.unitId != client.ActiveUnit.unitId && u.unitId != server.ActiveUnit.unitId);
+		PlayUntil(game, () => server.battleData.levelPhase == Phase.POSTMOVE && queued() != null);
+		int unitId = queued().unitId;
+
+		Assert.True(client.CancelPremove(unitId, true));
+		Assert.Null(server.battleData.battleUnits[unitId].premove);
+	}
 }

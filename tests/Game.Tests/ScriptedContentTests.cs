@@ -44,10 +44,10 @@ public class ScriptedContentTests
 		{ "jobs/broken.lua", "return { " + KIT + ", abilityFourId = 'HANDOFMIDAS' }" },
 	};
 
-	static GameSettings Rules(CollectingLuaLog log)
+	static GameSettings Rules(CollectingLuaLog log, Dictionary<string, string> files = null)
 	{
 		GameSettings rules = new GameSettings().Load();
-		rules.Content = RulesContent.LoadUncached(ContentSource.FromFiles("test", FILES, null), log);
+		rules.Content = RulesContent.LoadUncached(ContentSource.FromFiles("test", files ?? FILES, null), log);
 		rules.Refreshmaps();
 		return rules;
 	}
@@ -100,6 +100,10 @@ public class ScriptedContentTests
 		Func<int> hexes = () => fight.Unit(1).debuffs.TryGetValue(hex, out var list) ? list.Count : 0;
 		fight.Turn(0, UnitAction.ABILITYTHREE, 1);
 		Assert.Equal(1, hexes());
+		// A copy's next effect takes an id that no effect of the copy holds.
+		var copy = (BattleSerializable)fight.sim.battleData.CreateCopy();
+		copy.AddDebuff(copy.battleUnits[1], rules.effectsMeta.effectMap[hex].NewEffect(rules));
+		Assert.Equal(2, copy.battleUnits[1].debuffs[hex].Select(effect => effect.effectId).Distinct().Count());
 		fight.Turn(1, UnitAction.SKIP);
 		Assert.Equal(1, hexes());
 		fight.Turn(0, UnitAction.SKIP);
@@ -132,5 +136,40 @@ public class ScriptedContentTests
 		Assert.Equal(2, fight.Unit(1).gridX);
 		Assert.Equal(60f, fight.Unit(1).health);
 		Assert.Empty(fight.sim.battleData.battleObjects);
+	}
+
+	[Fact]
+	public void AScriptSetsAFieldByTheNameItReadButNoEffectTakesAnotherSort()
+	{
+		var files = new Dictionary<string, string>(FILES) {
+			["abilities/curse.lua"] = @"return { minCastRange = 1, maxCastRange = 1, onCast = function(self, battle, move)
+				local foe = battle:unitAt(Hex.add(self.unit.pos, move.direction))
+				local hex = battle:addDebuff(foe, 'HEX', nil)
+				pcall(function() hex.effectType = 'BLINKING' end)
+				pcall(function() self.unit:set('job', true) end)
+				self.unit:set('job', foe:get('job')) end }",
+		};
+		GameSettings rules = Rules(new CollectingLuaLog(), files);
+		var hex = (EffectUtility.EffectEnum)rules.Content.Id(RulesContent.EFFECT, "HEX");
+		var fight = Fight(rules, "TESTER", "TRAPPER", 1, 2);
+
+		fight.Turn(0, UnitAction.ABILITYTHREE, 1);
+		Assert.Equal(hex, Assert.Single(fight.Unit(1).debuffs[hex]).effectType);
+		// The job only the content defines, by the key reading it gave.
+		Assert.Equal(Job(rules, "TRAPPER"), fight.Unit(0).job);
+	}
+
+	[Fact]
+	public void AWipedDeadObjectLeavesItsOwnerAndTheBoard()
+	{
+		var fight = Fight(Rules(new CollectingLuaLog()), "TRAPPER", "TESTER", 1, 4);
+		fight.Turn(0, UnitAction.ABILITYFOUR, 1);
+		Assert.Single(fight.sim.battleData.battleObjects.Values).health = 0;
+
+		fight.sim.battleData.WipeDeadMapObjects();
+		Assert.Empty(fight.Unit(0).mapObjects);
+		Assert.Empty(fight.sim.battleData.objectPositions[new HexCoordinates(2, 1)]);
+		fight.Turn(1, UnitAction.SKIP);
+		fight.Turn(0, UnitAction.SKIP);
 	}
 }
