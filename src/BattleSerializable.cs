@@ -1501,6 +1501,12 @@ public class BattleSerializable : TyrantSerializable
 
     public List<HexCoordinates> GetInfiniteLineIgnoreEverything(HexCoordinates startTile, HexCoordinates secondTile, DirectionUtility.sideHexagonDirections endTileDirection, int minRange)
     {
+        // A ray aimed at its own start tile runs the way endTileDirection points, as
+        // getSideDirectionFromCoordinates takes the same hex.
+        if (startTile.Equals(secondTile))
+        {
+            secondTile = HexCoordinates.GetNeighborCoords(startTile, endTileDirection);
+        }
         var distance = HexCoordinates.DistanceBetweenTwoCoordinates(startTile, secondTile);
         var startWorldPos = HexCoordinates.ToWorldPosition(startTile);
         var endWorldPos = HexCoordinates.ToWorldPosition(secondTile);

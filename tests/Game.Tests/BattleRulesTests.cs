@@ -91,5 +91,7 @@ public class BattleRulesTests
 		List<HexCoordinates> ray = bs.GetInfiniteLineIgnoreEverything(new HexCoordinates(0, 1), new HexCoordinates(2, 1), Facing.east);
 		Assert.Equal(halfway(1), ray[1].startPoint.x, 3);
 		Assert.Equal(halfway(2), ray[1].endPoint.x, 3);
+		// A ray aimed at its own start tile (an attack on the attacker's tile) runs the way it faces.
+		Assert.Equal(new HexCoordinates(3, 1), bs.GetInfiniteLineIgnoreEverything(new HexCoordinates(2, 1), new HexCoordinates(2, 1), Facing.east, 1)[0]);
 	}
 }
