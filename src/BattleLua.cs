@@ -356,7 +356,7 @@ public class BattleLua
     /// An amount with the attacker's damage modifiers applied.
     /// </summary>
     public float withAttackBonuses(double amount, UnitLua attacker)
-        => bs.ApplyAttackModiferToDamage((float)amount, U(attacker));
+        => bs.ApplyAttackModifierToDamage((float)amount, U(attacker));
 
     /// <summary>
     /// A flag from an opts table, or the fallback when the table or the key is missing.
@@ -483,9 +483,9 @@ public class BattleLua
             return unit.unit;
         }
 
-        if (obj is ObjectLua obj2)
+        if (obj is ObjectLua objectLua)
         {
-            return obj2.obj;
+            return objectLua.obj;
         }
 
         throw new ScriptRuntimeException(what + ": expected a unit or an object");
@@ -583,8 +583,7 @@ public class BattleLua
     /// </summary>
     public AdjustmentLua newAdjustment(string kind)
     {
-        Adjustment adjustment = AdjustmentLua.New(kind);
-        return new AdjustmentLua(this, adjustment);
+        return new AdjustmentLua(this, AdjustmentLua.New(kind));
     }
 
     /// <summary>

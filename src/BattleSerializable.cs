@@ -280,17 +280,17 @@ public class BattleSerializable : TyrantSerializable
         writerSettings.OmitXmlDeclaration = true;
         using (XmlWriter writer = XmlWriter.Create(path, writerSettings))
         {
-            XmlSerializer castSerializer = new XmlSerializer(this.GetType());
+            XmlSerializer serializer = new XmlSerializer(this.GetType());
             XmlSerializerNamespaces emptyNs = new XmlSerializerNamespaces();
             // An empty prefix keeps the xmlns attributes out of the root element.
             emptyNs.Add("", "");
-            castSerializer.Serialize(writer, this, emptyNs);
+            serializer.Serialize(writer, this, emptyNs);
         }
     }
 
     public BattleSerializable Load(string path)
     {
-        XmlSerializer castSerializer = new XmlSerializer(typeof(BattleSerializable));
+        XmlSerializer serializer = new XmlSerializer(typeof(BattleSerializable));
         try
         {
             using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
@@ -434,29 +434,29 @@ public class BattleSerializable : TyrantSerializable
         // Objects are cleared but their ids are not returned to availableSpellIds.
         this.battleObjects.Clear();
 
-        foreach (var bus in this.battleUnits)
+        foreach (var pair in this.battleUnits)
         {
-            BattleUnitSerializable pair = bus.Value;
-            pair.passives.Clear();
-            pair.buffs.Clear();
-            pair.debuffs.Clear();
-            pair.gridX = 0;
-            pair.gridZ = 0;
-            pair.ghostWalked = false;
-            pair.damageTaken = 0;
-            pair.clientPremove = pair.confirmedPremove = null;
+            BattleUnitSerializable bus = pair.Value;
+            bus.passives.Clear();
+            bus.buffs.Clear();
+            bus.debuffs.Clear();
+            bus.gridX = 0;
+            bus.gridZ = 0;
+            bus.ghostWalked = false;
+            bus.damageTaken = 0;
+            bus.clientPremove = bus.confirmedPremove = null;
             // A next-turn adjustment queued from the ultimate (spot 5) is dropped; any other one
             // carries on into the next round.
-            if (pair.nextTurnAdjustment != null && pair.nextTurnAdjustment.abilitySpot == 5)
+            if (bus.nextTurnAdjustment != null && bus.nextTurnAdjustment.abilitySpot == 5)
             {
-                pair.nextTurnAdjustment = null;
+                bus.nextTurnAdjustment = null;
             }
-            pair.lastAnimation = AnimationType.STATUE;
-            pair.storedTierOneAdjustments = new Dictionary<string, List<TierOneAdjustment>>();
-            pair.storedDelayedTierOneAdjustments = new Dictionary<string, List<TierOneAdjustment>>();
-            pair.storedTierTwoAdjustments = new Dictionary<string, List<TierTwoAdjustment>>();
-            pair.storedTierThreeAdjustments = new Dictionary<string, List<TierThreeAdjustment>>();
-            pair.mapObjects.Clear();
+            bus.lastAnimation = AnimationType.STATUE;
+            bus.storedTierOneAdjustments = new Dictionary<string, List<TierOneAdjustment>>();
+            bus.storedDelayedTierOneAdjustments = new Dictionary<string, List<TierOneAdjustment>>();
+            bus.storedTierTwoAdjustments = new Dictionary<string, List<TierTwoAdjustment>>();
+            bus.storedTierThreeAdjustments = new Dictionary<string, List<TierThreeAdjustment>>();
+            bus.mapObjects.Clear();
         }
 
         // The abilities and passives are made fresh, which needs rules to be bound.
@@ -478,8 +478,7 @@ public class BattleSerializable : TyrantSerializable
                     // KeyNotFoundException.
                     UnitMeta unitMeta = settings.jobsMeta.jobMap[battleUnit.job];
                     GenderMeta genderMeta = settings.gendersMeta.genderMap[battleUnit.gender];
-                    var abilityOne = unitMeta.abilityOne.NewInstance();
-                    battleUnit.abilityOne = abilityOne;
+                    battleUnit.abilityOne = unitMeta.abilityOne.NewInstance();
                     battleUnit.abilityTwo = unitMeta.abilityTwo.NewInstance();
                     battleUnit.abilityThree = unitMeta.abilityThree.NewInstance();
                     battleUnit.abilityFour = unitMeta.abilityFour.NewInstance();
@@ -557,38 +556,38 @@ public class BattleSerializable : TyrantSerializable
                 }
             }
         }
-        foreach (var bus in battleUnits)
+        foreach (var pair in battleUnits)
         {
-            if (bus.Value.passives == null)
+            if (pair.Value.passives == null)
             {
                 Debug.Log("passives null!");
             }
-            bus.Value.ResetVision(this.rules);
-            foreach (PassiveInstance pi in bus.Value.passives)
+            pair.Value.ResetVision(this.rules);
+            foreach (PassiveInstance pi in pair.Value.passives)
             {
-                pi.parent = bus.Value;
+                pi.parent = pair.Value;
             }
-            foreach (KeyValuePair<EffectUtility.EffectEnum, List<Effect>> entry in bus.Value.buffs)
-            {
-                foreach (Effect ef in entry.Value)
-                {
-                    ef.parent = bus.Value;
-                    ef.Activate(this);
-                }
-            }
-            foreach (KeyValuePair<EffectUtility.EffectEnum, List<Effect>> entry in bus.Value.debuffs)
+            foreach (KeyValuePair<EffectUtility.EffectEnum, List<Effect>> entry in pair.Value.buffs)
             {
                 foreach (Effect ef in entry.Value)
                 {
-                    ef.parent = bus.Value;
+                    ef.parent = pair.Value;
                     ef.Activate(this);
                 }
             }
-            bus.Value.setAbilitiesParent();
-            foreach (int key in bus.Value.mapObjects)
+            foreach (KeyValuePair<EffectUtility.EffectEnum, List<Effect>> entry in pair.Value.debuffs)
+            {
+                foreach (Effect ef in entry.Value)
+                {
+                    ef.parent = pair.Value;
+                    ef.Activate(this);
+                }
+            }
+            pair.Value.setAbilitiesParent();
+            foreach (int key in pair.Value.mapObjects)
             {
                 // A unit's object id that isn't in battleObjects throws.
-                this.battleObjects[key].parent = bus.Value;
+                this.battleObjects[key].parent = pair.Value;
             }
         }
     }
@@ -873,11 +872,11 @@ public class BattleSerializable : TyrantSerializable
                         // entity in one mini event would throw, so UpdatableObjects and
                         // UpdatableUnits leave out entities already in the event.
                         currentMiniEvent.tierOneAdjustments.Add(es.entityId, nextAdjustment);
-                        foreach (var objectProcess in nextAdjustment.newObjects)
+                        foreach (var newObject in nextAdjustment.newObjects)
                         {
                             var parent = (AbilityObjectSerializable)nextAdjustment.parent;
-                            this.AddBattleObject(parent.parent, objectProcess.Item2);
-                            this.LogDebug("added object " + objectProcess.Item2.entityId);
+                            this.AddBattleObject(parent.parent, newObject.Item2);
+                            this.LogDebug("added object " + newObject.Item2.entityId);
                         }
                     }
                 }
@@ -936,10 +935,10 @@ public class BattleSerializable : TyrantSerializable
                             nextAdjustment.parent.hexDirection = (DirectionUtility.sideHexagonDirections)nextAdjustment.tileFacing;
                         }
                         currentMiniEvent.tierOneAdjustments.Add(es.entityId, nextAdjustment);
-                        foreach (var objectProcess in nextAdjustment.newObjects)
+                        foreach (var newObject in nextAdjustment.newObjects)
                         {
-                            this.AddBattleObject((BattleUnitSerializable)nextAdjustment.parent, objectProcess.Item2);
-                            this.LogDebug("added object " + objectProcess.Item2.entityId);
+                            this.AddBattleObject((BattleUnitSerializable)nextAdjustment.parent, newObject.Item2);
+                            this.LogDebug("added object " + newObject.Item2.entityId);
                         }
                     }
                     else
@@ -1057,14 +1056,14 @@ public class BattleSerializable : TyrantSerializable
     {
         if (this.playerPositions.ContainsKey(gridPos))
         {
-            var restack = new List<int>();
-            restack.AddRange(this.playerPositions[gridPos]);
+            var unitIds = new List<int>();
+            unitIds.AddRange(this.playerPositions[gridPos]);
             // Collision adjustments are resolved only where two or more units share a tile.
-            if (restack.Count > 1)
+            if (unitIds.Count > 1)
             {
-                foreach (var blob in restack)
+                foreach (var unitId in unitIds)
                 {
-                    var bus = this.battleUnits[blob];
+                    var bus = this.battleUnits[unitId];
                     // A unit that already took its tier-one adjustment in this mini event keeps the
                     // collision for the next one, as UpdatableUnits leaves it out.
                     if (bus.storedTierOneAdjustments.ContainsKey(typeof(CollisionAdjustment).Name) && !currentMiniEvent.tierOneAdjustments.ContainsKey(bus.unitId))
@@ -1410,17 +1409,17 @@ public class BattleSerializable : TyrantSerializable
         {
             // Entry 0 of a tile's list is checked against that unit's stored coordinates, to catch
             // a position map that has fallen out of step with the units.
-            var highId = this.playerPositions[gridPos][0];
-            if (this.battleUnits[highId].gridX != gridPos.X || this.battleUnits[highId].gridZ != gridPos.Z)
+            var firstId = this.playerPositions[gridPos][0];
+            if (this.battleUnits[firstId].gridX != gridPos.X || this.battleUnits[firstId].gridZ != gridPos.Z)
             {
                 this.LogDebug("there was a huge problem updating coordinates");
                 throw new Exception("there was a huge problem updating coordinates");
             }
-            foreach (var bus in this.playerPositions[gridPos])
+            foreach (var unitId in this.playerPositions[gridPos])
             {
-                if (bus != exclusionId)
+                if (unitId != exclusionId)
                 {
-                    return this.battleUnits[bus];
+                    return this.battleUnits[unitId];
                 }
             }
         }
@@ -1439,9 +1438,9 @@ public class BattleSerializable : TyrantSerializable
 
             if (this.map.Contains(neighborCoords))
             {
-                var offsetTwo = this.map.GetHighestTile(neighborCoords);
-                var offsetOne = this.map.GetHighestTile(startPos);
-                if (!this.playerPositions.ContainsKey(neighborCoords) && this.TileHeightOkayKnockback(offsetOne, offsetTwo))
+                var neighborHighest = this.map.GetHighestTile(neighborCoords);
+                var startHighest = this.map.GetHighestTile(startPos);
+                if (!this.playerPositions.ContainsKey(neighborCoords) && this.TileHeightOkayKnockback(startHighest, neighborHighest))
                 {
                     return neighborCoords;
                 }
@@ -1523,14 +1522,14 @@ public class BattleSerializable : TyrantSerializable
         for (var i = 1; ; i++)
         {
             var position = Vector3.LerpUnclamped(startWorldPos, endWorldPos, (float)i / distance);
-            var posToLookAt = Vector3.LerpUnclamped(startWorldPos, endWorldPos, (i - 0.5f) / distance);
+            var posBackward = Vector3.LerpUnclamped(startWorldPos, endWorldPos, (i - 0.5f) / distance);
             var posForward = Vector3.LerpUnclamped(startWorldPos, endWorldPos, (i + 0.5f) / distance);
             var nextPos = HexCoordinates.FromPosition(position);
             nextPos.startPoint = position;
             nextPos.endPoint = posForward;
             if (i != 1)
             {
-                nextPos.startPoint = posToLookAt;
+                nextPos.startPoint = posBackward;
             }
             returnTiles.Add(nextPos);
             if (!this.map.Contains(nextPos) && returnTiles.Count > minRange)
@@ -1581,8 +1580,8 @@ public class BattleSerializable : TyrantSerializable
         var distance = HexCoordinates.DistanceBetweenTwoCoordinates(startTile, endTile);
         var startWorldPos = HexCoordinates.ToWorldPosition(startTile);
         var endWorldPos = HexCoordinates.ToWorldPosition(endTile);
-        var startTileHighest = this.map.GetHighestTile(startTile);
-        var previousHeight = startTileHighest;
+        var highestTile = this.map.GetHighestTile(startTile);
+        var previousHeight = highestTile;
         if (DirectionUtility.areHexagonsDiagonal(startTile, endTile).HasValue)
         {
             endWorldPos = HexCoordinates.ToWorldPositionOffset(endTile, endTileDirection, 0.001f);
@@ -1593,15 +1592,15 @@ public class BattleSerializable : TyrantSerializable
         for (var i = 1; i < distance; i++)
         {
             var position = Vector3.Lerp(startWorldPos, endWorldPos, (float)i / distance);
-            startTileHighest = this.map.GetHighestTile(HexCoordinates.FromPosition(position));
+            highestTile = this.map.GetHighestTile(HexCoordinates.FromPosition(position));
             // The line is cut at the first tile that is off the board or out of height range of the
             // tile before it, and what was gathered up to there is returned.
-            if (!this.map.Contains(startTileHighest) || !this.TileHeightOkay(previousHeight, startTileHighest, jump, fall))
+            if (!this.map.Contains(highestTile) || !this.TileHeightOkay(previousHeight, highestTile, jump, fall))
             {
                 return returnTiles;
             }
             returnTiles.Add(this.map.GetHighestTile(HexCoordinates.FromPosition(position)));
-            previousHeight = startTileHighest;
+            previousHeight = highestTile;
         }
         returnTiles.Add(endTile);
         return returnTiles;
@@ -1624,7 +1623,7 @@ public class BattleSerializable : TyrantSerializable
         var startWorldPos = HexCoordinates.ToWorldPosition(startTile);
         var endWorldPos = HexCoordinates.ToWorldPosition(endTile);
         var returnTiles = new List<HexCoordinates>();
-        var previousHeight = this.map.GetHighestTile(startTile);
+        var nextPos = this.map.GetHighestTile(startTile);
         if (DirectionUtility.areHexagonsDiagonal(startTile, endTile).HasValue)
         {
             endWorldPos = HexCoordinates.ToWorldPositionOffset(endTile, endTileDirection, 0.001f);
@@ -1634,20 +1633,20 @@ public class BattleSerializable : TyrantSerializable
             var position = Vector3.Lerp(startWorldPos, endWorldPos, (float)i / distance);
             var posBeforeThis = Vector3.Lerp(startWorldPos, endWorldPos, (i - 0.5f) / distance);
             var posAfterThis = Vector3.Lerp(startWorldPos, endWorldPos, (i + 0.5f) / distance);
-            previousHeight = HexCoordinates.FromPosition(position);
-            previousHeight.startPoint = position;
-            previousHeight.endPoint = position;
+            nextPos = HexCoordinates.FromPosition(position);
+            nextPos.startPoint = position;
+            nextPos.endPoint = position;
             if (i != 1)
             {
-                previousHeight.startPoint = posBeforeThis;
+                nextPos.startPoint = posBeforeThis;
             }
             // When distance is 1 this holds for the only tile, so it gets the after-point as its
             // end.
             if (i != distance - 1)
             {
-                previousHeight.endPoint = posAfterThis;
+                nextPos.endPoint = posAfterThis;
             }
-            returnTiles.Add(previousHeight);
+            returnTiles.Add(nextPos);
         }
         return returnTiles;
     }
@@ -1721,7 +1720,7 @@ public class BattleSerializable : TyrantSerializable
         this.unitTurnOrder.Add(unitId);
     }
 
-    public float ApplyAttackModiferToDamage(float damage, BattleUnitSerializable attacker)
+    public float ApplyAttackModifierToDamage(float damage, BattleUnitSerializable attacker)
     {
         // Flat bonus first, then both multipliers: with 10 base, +2 added, 1.5 increased and 1.2
         // more, the result is (10 + 2) * 1.5 * 1.2 = 21.6.
@@ -1735,11 +1734,11 @@ public class BattleSerializable : TyrantSerializable
             return false;
         }
         var standingTile = new HexCoordinates(defender.gridX, defender.gridZ);
-        var angleOne = DirectionUtility.GetAngleBetweenTwoHexagons(attackOrigin, standingTile);
-        var directionTwo = (int)defender.hexDirection;
+        var hitAngle = DirectionUtility.GetAngleBetweenTwoHexagons(attackOrigin, standingTile);
+        var facing = (int)defender.hexDirection;
         // The angle is measured from the attacker to the defender, against the way the defender
         // faces.
-        var angleDifference = RotationUtility.ClampAngle(angleOne - directionTwo);
+        var angleDifference = RotationUtility.ClampAngle(hitAngle - facing);
         // The hit is within the arc when it lies within half of flankingArc on either side.
         if (DirectionUtility.AngleDifferenceTwo(0, angleDifference) <= this.rules.flankingArc / 2f)
         {
@@ -1791,7 +1790,7 @@ public class BattleSerializable : TyrantSerializable
         var amount = baseDamage;
         if (applyAttackModifiers)
         {
-            amount = this.ApplyAttackModiferToDamage(amount, attacker);
+            amount = this.ApplyAttackModifierToDamage(amount, attacker);
         }
         if (applyDefenseModifiers)
         {
@@ -1839,9 +1838,9 @@ public class BattleSerializable : TyrantSerializable
         // scales what the defender takes; hitting yourself is not counted.
         if (applyFriendlyFire && attackerTeam == defenderTeam && attacker != defender)
         {
-            var friendlyFirePenalty = amount * (float)this.rules.friendlyFirePenaltyMultiplier;
+            var friendlyFirePenalty = amount * this.rules.friendlyFirePenaltyMultiplier;
             this.AddPureDamage(friendlyFirePenalty, attacker, attacker, damageOriginType, damageType);
-            amount *= (float)this.rules.friendlyFireMultiplier;
+            amount *= this.rules.friendlyFireMultiplier;
         }
         if (!this.previewUniverse)
         {
@@ -2056,9 +2055,7 @@ public class BattleSerializable : TyrantSerializable
         }
 
 
-        var miniEvents = CreateMiniEvents();
-
-        return miniEvents;
+        return CreateMiniEvents();
     }
 
     // Runs the unit's action-begin effects; true if the damage they queued

@@ -105,7 +105,7 @@ public class GameSettings : TyrantSerializable
     /// </summary>
     public void ReloadContent() {
       content = null;
-      Refreshmaps();
+      RefreshMaps();
     }
 
     [XmlIgnore]
@@ -118,7 +118,7 @@ public class GameSettings : TyrantSerializable
     }
 
     public static event Action<GameSettings> Loaded;
-    public void Refreshmaps()
+    public void RefreshMaps()
     {
         BuildMaps();
 
@@ -159,8 +159,8 @@ public class GameSettings : TyrantSerializable
     public GameSettings Load()
     {
         string defaultSettingsFilePath = "Settings/defaultGameSettings";
-        var path = Resources.Load(defaultSettingsFilePath) as TextAsset;
-        string xml = path.text;
+        var asset = Resources.Load(defaultSettingsFilePath) as TextAsset;
+        string xml = asset.text;
         return (GameSettings)LoadFromXML(xml);
     }
 
@@ -199,11 +199,11 @@ public class GameSettings : TyrantSerializable
         ws.OmitXmlDeclaration = true;
         using (XmlWriter writer = XmlWriter.Create(path, ws))
         {
-            XmlSerializer serializ = new XmlSerializer(this.GetType());
+            XmlSerializer serializer = new XmlSerializer(this.GetType());
             XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
 
             ns.Add("", "");
-            serializ.Serialize(writer, this, ns);
+            serializer.Serialize(writer, this, ns);
         }
     }
 
@@ -258,14 +258,14 @@ public class GameSettings : TyrantSerializable
         if ((initialHealthDrainHitMultiplier < SettingsConstants.MIN_IDLE_TURN_HIT_MULTIPLIER) || (initialHealthDrainHitMultiplier > SettingsConstants.MAX_IDLE_TURN_HIT_MULTIPLIER)) { return false; }
         if ((healthDrainPerSecondIncreaseMultiplier < SettingsConstants.MIN_DRAIN_GROWTH_MULTIPLIER) || (healthDrainPerSecondIncreaseMultiplier > SettingsConstants.MAX_DRAIN_GROWTH_MULTIPLIER)) { return false; }
 
-        Refreshmaps();
+        RefreshMaps();
         return true;
     }
 
     public override void PostLoadInit()
     {
         base.PostLoadInit();
-        Refreshmaps();
+        RefreshMaps();
     }
 
     // Defaults
@@ -364,13 +364,13 @@ public class GameSettings : TyrantSerializable
         sb.Append("Archetype Unique: ").Append(archetypeUnique).Append("\n");
         sb.Append("Class Unique: ").Append(classUnique).Append("\n");
         sb.Append("Units Per Player: ").Append(unitsPerPlayer).Append("\n");
-        sb.Append("Health Drain Multiplier: ").Append((float)healthDrainPerSecondMultiplier).Append("\n");
-        sb.Append("Damage/Healing Multiplier: ").Append((float)damageHealingMultiplier).Append("\n");
-        sb.Append("Friendly Fire Multiplier: ").Append((float)friendlyFireMultiplier).Append("\n");
-        sb.Append("Friendly Fire Penalty Multiplier: ").Append((float)friendlyFirePenaltyMultiplier).Append("\n");
+        sb.Append("Health Drain Multiplier: ").Append(healthDrainPerSecondMultiplier).Append("\n");
+        sb.Append("Damage/Healing Multiplier: ").Append(damageHealingMultiplier).Append("\n");
+        sb.Append("Friendly Fire Multiplier: ").Append(friendlyFireMultiplier).Append("\n");
+        sb.Append("Friendly Fire Penalty Multiplier: ").Append(friendlyFirePenaltyMultiplier).Append("\n");
         sb.Append("Fog of War: ").Append(fogOfWar).Append("\n");
         sb.Append("Auto Skip Turn: ").Append(skipTurnWhenNoPremove).Append("\n");
-        sb.Append("Flanking Multiplier: ").Append((float)flankingMultiplier).Append("\n");
+        sb.Append("Flanking Multiplier: ").Append(flankingMultiplier).Append("\n");
         return sb.ToString();
     }
 }

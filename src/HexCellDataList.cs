@@ -24,7 +24,7 @@ public class HexCellDataList : TyrantSerializable {
     /// An empty list passes, while a null list or cell throws. Only the upper height bound is
     /// checked, so negative heights pass.
     /// </summary>
-    public bool ValidateAgainstSettingContants() {
+    public bool ValidateAgainstSettingsConstants() {
         // verify that no dimensions are larger than settings allow
         foreach (HexCellData hCd in hexCellDataList) {
             HexCoordinates hC = hCd.coordinates;
@@ -90,7 +90,7 @@ public class HexCellDataList : TyrantSerializable {
     /// </summary>
     public override object LoadFromXML(string xml) {
         HexCellDataList returnObj = (HexCellDataList)base.LoadFromXML(xml);
-        if (!returnObj.ValidateAgainstSettingContants())
+        if (!returnObj.ValidateAgainstSettingsConstants())
             throw new SettingLoadException("Settings failed validation");
         return returnObj;
     }

@@ -539,8 +539,8 @@ public sealed class LuaHost
 
     private static string Message(Exception e)
     {
-        InterpreterException script = e as InterpreterException;
-        if (script != null) return script.DecoratedMessage ?? script.Message;
+        InterpreterException scriptError = e as InterpreterException;
+        if (scriptError != null) return scriptError.DecoratedMessage ?? scriptError.Message;
         return e.GetType().Name + ": " + e.Message;
     }
 }

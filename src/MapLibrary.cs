@@ -92,10 +92,10 @@ public static class MapLibrary {
         Rescan();
         // Only usable packaged maps hide disk copies, and only usable disk entries get hidden, so
         // a broken file always shows.
-        HashSet<string> packagedBut = new HashSet<string>(BuiltIn.Where(e => e.Usable).Select(e => e.Hash));
+        HashSet<string> packagedHashes = new HashSet<string>(BuiltIn.Where(e => e.Usable).Select(e => e.Hash));
         foreach (ShelfItem<HexCellDataList> item in Shelf.All) {
             Entry entry = ToEntry(item);
-            if (entry.Usable && packagedBut.Contains(entry.Hash)) continue; // the copy that came packaged, not this one
+            if (entry.Usable && packagedHashes.Contains(entry.Hash)) continue; // the copy that came packaged, not this one
             all.Add(entry);
         }
         return all;
@@ -235,7 +235,7 @@ public static class MapLibrary {
     public static void Check(HexCellDataList map, List<string> problems) {
         // Stops here because the size check would dereference the missing parts.
         if (map.hexCellDataList == null || map.hexCellDataList.Any(cell => cell == null || cell.coordinates == null)) { problems.Add("its tiles are missing or damaged"); return; }
-        if (!map.ValidateAgainstSettingContants())
+        if (!map.ValidateAgainstSettingsConstants())
             problems.Add("it has tiles further out than the largest map (" + SettingsConstants.MAX_MAP_SIZE + ") or higher than " + SettingsConstants.MAX_MAP_HEIGHT);
     }
 
@@ -278,10 +278,9 @@ public static class MapLibrary {
     /// <summary>The hash of the map's bytes, taken under <see cref="HashTag"/> as <see cref="HASHED_FILE"/>.</summary>
     public static Hash32 HashOf(HexCellDataList map) {
         // Changing HashTag or HASHED_FILE likewise changes every map's hash.
-        string text = HashTag;
         Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
         files.Add(HASHED_FILE, Bytes(map));
-        return PackageHash.Of(text, files);
+        return PackageHash.Of(HashTag, files);
     }
     public static string Hash(HexCellDataList map) { return HashOf(map).ToHex(); }
 

@@ -48,7 +48,7 @@ public class ScriptedContentTests
 	{
 		GameSettings rules = new GameSettings().Load();
 		rules.Content = RulesContent.LoadUncached(ContentSource.FromFiles("test", files ?? FILES, null), log);
-		rules.Refreshmaps();
+		rules.RefreshMaps();
 		return rules;
 	}
 

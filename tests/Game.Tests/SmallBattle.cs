@@ -35,7 +35,7 @@ sealed class SmallBattle
 	{
 		GameSettings rules = new GameSettings().Load();
 		rules.Content = RulesContent.LoadUncached(ContentSource.Base.Overlay("test", ContentSource.FromFiles("test", files, null)), new GameCommons.Lua.CollectingLuaLog());
-		rules.Refreshmaps();
+		rules.RefreshMaps();
 		return rules;
 	}
 
