@@ -724,9 +724,7 @@ public class BattleBot
             // Each ghost is steered once per acting turn.
             if (ghostSentFor.TryGetValue(unit.unitId, out sent) && bs.turnCounter <= sent) { continue; }
 
-            int now = NextActingTurn(bs, unit.unitId);
-
-            ghostSentFor[unit.unitId] = now;
+            ghostSentFor[unit.unitId] = NextActingTurn(bs, unit.unitId);
 
             HexCoordinates to = GhostDestination(bs, unit, Look(bs));
 
@@ -789,7 +787,7 @@ public class BattleBot
         HexCoordinates best = null;
         // Starting at zero means only targets that score above zero are chosen.
         float bestScore = 0f;
-        bool known = false;
+        bool anyUnknown = false;
 
         foreach (int id in bs.unitTurnOrder)
         {
@@ -803,7 +801,7 @@ public class BattleBot
 
             // This enemy is unseen and not remembered. The flag turns on scouting of tiles that
             // cannot be seen.
-            if (!inSight && !lastSeen.TryGetValue(id, out at)) { known = true; continue; }
+            if (!inSight && !lastSeen.TryGetValue(id, out at)) { anyUnknown = true; continue; }
 
             float score = 10f;
 
@@ -822,7 +820,7 @@ public class BattleBot
             if (score > bestScore) { bestScore = score; best = at; }
         }
 
-        if (known)
+        if (anyUnknown)
         {
             foreach (HexCoordinates tile in bs.map.Tiles)
             {
@@ -954,9 +952,9 @@ public class BattleBot
         int maxRange = System.Math.Min(ability.maxRange, MAX_AIM_DISTANCE);
         // Negative damage marks an ability aimed at allies.
         bool affectsAllies = ability.damage < 0f;
-        bool affectsFoes = ability.damage == 0f;
+        bool dealsNoDamage = ability.damage == 0f;
 
-        List<HexCoordinates> few = affectsAllies ? allies : enemies;
+        List<HexCoordinates> recipients = affectsAllies ? allies : enemies;
 
         if (basicAttack && !aimedOnly)
         {
@@ -965,12 +963,12 @@ public class BattleBot
 
         if (maxRange <= 1)
         {
-            foreach (HexCoordinates at in few)
+            foreach (HexCoordinates at in recipients)
             {
                 if (HexCoordinates.DistanceBetweenTwoCoordinates(from, at) <= 2) { targets.Add(at); }
             }
 
-            if (affectsFoes && !aimedOnly)
+            if (dealsNoDamage && !aimedOnly)
             {
                 for (int side = 0; side < 6; side++) { AddTile(targets, bs, HexCoordinates.GetNeighborCoords(from, SIDES[side])); }
             }
@@ -978,7 +976,7 @@ public class BattleBot
             return targets;
         }
 
-        foreach (HexCoordinates at in few)
+        foreach (HexCoordinates at in recipients)
         {
             if (HexCoordinates.DistanceBetweenTwoCoordinates(from, at) <= MAX_AIM_DISTANCE) { targets.Add(at); }
         }
@@ -1017,7 +1015,7 @@ public class BattleBot
             }
         }
 
-        if (affectsFoes && !aimedOnly)
+        if (dealsNoDamage && !aimedOnly)
         {
             for (int side = 0; side < 6; side++)
             {
@@ -1265,7 +1263,7 @@ public class BattleBot
         HexCoordinates at = Position(me);
 
         BattleUnitSerializable focus = null;
-        int towards = int.MaxValue;
+        int focusSteps = int.MaxValue;
         int adjacent = 0;
 
         foreach (int id in after.unitTurnOrder)
@@ -1276,7 +1274,7 @@ public class BattleBot
 
             int reach = Steps(after.map, at, Position(other), me);
 
-            if (reach < towards) { towards = reach; focus = other; }
+            if (reach < focusSteps) { focusSteps = reach; focus = other; }
             if (reach <= 1) { adjacent++; }
         }
 
@@ -1289,7 +1287,7 @@ public class BattleBot
         int want = PreferredRange(me);
 
         // For example, an archer (range 3) four steps from its nearest enemy loses 1.5.
-        score -= System.Math.Abs(towards - want) * 1.5f;
+        score -= System.Math.Abs(focusSteps - want) * 1.5f;
 
         /* surrounded costs, except where the whole point of being there would be to be surrounded */
         if (want > 1) { score -= adjacent * 4; } else if (adjacent > 1) { score -= (adjacent - 1) * 2; }

@@ -492,10 +492,10 @@ public class BattleSimulation
 			{
 				// hold them in starting area
 				float timeSinceFrame = millisecondsSinceLastFrame / 1000;
-				float perUnitLossPerSecond = settings.lifeDrainPerSecond * rules.healthDrainPerSecondMultiplier * timeSinceFrame
+				float perUnitLoss = settings.lifeDrainPerSecond * rules.healthDrainPerSecondMultiplier * timeSinceFrame
 					/ (battleData.battleUnits.Count - battleData.unitTurnOrder.Count);
 				float beforeDamage = unit.Value.health;
-				DoInvisiblePureDamage(perUnitLossPerSecond, unit.Value, false, true);
+				DoInvisiblePureDamage(perUnitLoss, unit.Value, false, true);
 				battleData.scoreboard.unitData[unit.Key].timeDamageTaken += (beforeDamage - unit.Value.health);
 				allLeftUnitsDeathbound = false;
 			}
@@ -572,10 +572,10 @@ public class BattleSimulation
 			}
 		}
 		activeUnit.lastAction = move;
-		List<MiniEvent> ongoingQueue = ActuallyActivateMove(move, activeUnit.unitId);
+		List<MiniEvent> actionEvents = ActuallyActivateMove(move, activeUnit.unitId);
 		// Stored per entity, so a later wait by another unit leaves this unit's action events in
 		// place.
-		latestMiniEventsPerUnit[activeUnit.entityId] = ongoingQueue;
+		latestMiniEventsPerUnit[activeUnit.entityId] = actionEvents;
 		latestNoticesPerUnit[activeUnit.entityId] = battleData.notices;
 		// Both premoves are cleared after the action, so the next turn needs a fresh choice or
 		// counts as idle.
@@ -865,8 +865,8 @@ public class BattleSimulation
 		netPeer?.OnLocalActivation(activation);
 		if (pastEvents.ContainsKey(battleData.turnCounter))
 		{
-			List<BattleEvent> wevents = pastEvents[battleData.turnCounter];
-			string logged = "ending " + activeUnit.unitId + "'s turn " + battleData.turnCounter + " last battle event \n[\n" + BattleEventsToString(wevents) + "]";
+			List<BattleEvent> turnEvents = pastEvents[battleData.turnCounter];
+			string logged = "ending " + activeUnit.unitId + "'s turn " + battleData.turnCounter + " last battle event \n[\n" + BattleEventsToString(turnEvents) + "]";
 			LogEvent(logged);
 			LogDebug("unit " + activeUnit.entityId + "'s health is " + activeUnit.health);
 			LogDebug(logged);
@@ -900,7 +900,6 @@ public class BattleSimulation
 		// The acting unit is still at the head of the order, because PremoveFlow doesn't rotate
 		// it.
 		int lastActingUnitIdLocal = battleData.unitTurnOrder[0];
-		int unitIdLocal = lastActingUnitIdLocal;
 		lastActingUnitId = lastActingUnitIdLocal;
 		// Records the last replayed server turn, not the local counter; Rollback compares it
 		// against the target turn to decide whether the last actor's events survive.
@@ -909,7 +908,7 @@ public class BattleSimulation
 		// end turn for first unit in line, putting them at end of the queue
 		battleData.unitTurnOrder.RemoveAt(0);
 		battleData.unitTurnOrder.Add(lastActingUnitIdLocal);
-		TurnEnded?.Invoke(unitIdLocal);
+		TurnEnded?.Invoke(lastActingUnitIdLocal);
 		// The next turn's countdown starts here, so PRECHOOSEMOVE runs right away while the
 		// animation time is still counting.
 		minimumMoveTimer = minimumMoveTimerMax;
