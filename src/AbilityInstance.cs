@@ -234,15 +234,15 @@ public abstract class AbilityInstance : TyrantSerializable
 	{
 		AbilityAdjustment abilityAdjustment = new AbilityAdjustment();
 		abilityAdjustment.unitAction = move.action;
-		TranslatorVector translatorVectorCopy = new TranslatorVector();
-		abilityAdjustment.tileAdjustment = translatorVectorCopy;
-		translatorVectorCopy.jump = am.jump;
-		translatorVectorCopy.fall = am.fall;
-		translatorVectorCopy.force = move.moveDirection;
-		translatorVectorCopy.moveType = moveType;
+		TranslatorVector translatorVector = new TranslatorVector();
+		abilityAdjustment.tileAdjustment = translatorVector;
+		translatorVector.jump = am.jump;
+		translatorVector.fall = am.fall;
+		translatorVector.force = move.moveDirection;
+		translatorVector.moveType = moveType;
 		// A snapshot is kept so later alterations of tileAdjustment, for example by collision, can
 		// be compared against the requested vector.
-		abilityAdjustment.originalTileAdjustment = (TranslatorVector)translatorVectorCopy.CreateCopy();
+		abilityAdjustment.originalTileAdjustment = (TranslatorVector)translatorVector.CreateCopy();
 		abilityAdjustment.parent = parent;
 		parent.AddTierOneAdjustment(abilityAdjustment);
 	}

@@ -32,10 +32,10 @@ public class AbilityLua
     /// </summary>
     private ILuaAbility Scripted(string what)
     {
-        ILuaAbility inter = ability as ILuaAbility;
-        if (inter == null)
+        ILuaAbility scripted = ability as ILuaAbility;
+        if (scripted == null)
             throw new ScriptRuntimeException(what + ": " + ability.id + " isn't a scripted ability");
-        return inter;
+        return scripted;
     }
 
     // a nil `b` falls back to the battle this wrapper was made with
@@ -144,11 +144,11 @@ public class AbilityLua
     /// <summary>
     /// 9999 is the value spend() writes to remainingCooldown.
     /// </summary>
-    public int spentCooldown { get { return 9999; } }
+    public int spentCooldown { get { return UltimateInstance.SPENT; } }
     public bool spent { get { var u = ability as UltimateInstance; return u != null && u.Spent(); } }
     /// <summary>
     /// Sets the remaining cooldown to the spent value; spent itself only reports an ultimate's own
     /// Spent().
     /// </summary>
-    public void spend() { ability.remainingCooldown = 9999; }
+    public void spend() { ability.remainingCooldown = UltimateInstance.SPENT; }
 }

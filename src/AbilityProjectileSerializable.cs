@@ -163,10 +163,10 @@ public class AbilityProjectileSerializable : AbilityObjectSerializable {
 		if (moveDirection.xDisplace == 0 && moveDirection.zDisplace == 0)
 			return origin;
 
-		DirectionUtility.sideHexagonDirections project =
+		DirectionUtility.sideHexagonDirections travelDirection =
 			DirectionUtility.getSideDirectionFromMoveDirection(moveDirection);
 		// One tile back, against the direction of travel.
 		return HexCoordinates.GetNeighborCoords(
-			origin, DirectionUtility.GetHexagonDirectionFromRotation((int) project + 180));
+			origin, DirectionUtility.GetHexagonDirectionFromRotation((int) travelDirection + 180));
 	}
 }

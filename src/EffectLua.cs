@@ -174,17 +174,17 @@ public class EffectLua
         // Another battle's state can be passed so the base turn-end runs against the battle that
         // is ending the turn.
         BattleSerializable bs = (b ?? battle).bs;
-        LuaEffect sortEffect = effect as LuaEffect;
-        LuaPassiveInstance sortPassive = effect as LuaPassiveInstance;
+        LuaEffect luaEffect = effect as LuaEffect;
+        LuaPassiveInstance luaPassive = effect as LuaPassiveInstance;
         // A Lua host's BaseTurnEnd is called directly; calling OnTurnEnd would go back into the
         // script hook and recurse.
-        if (sortEffect != null)
+        if (luaEffect != null)
         {
-            sortEffect.BaseTurnEnd(bs);
+            luaEffect.BaseTurnEnd(bs);
         }
-        else if (sortPassive != null)
+        else if (luaPassive != null)
         {
-            sortPassive.BaseTurnEnd(bs);
+            luaPassive.BaseTurnEnd(bs);
         }
         else
         {
@@ -198,14 +198,14 @@ public class EffectLua
     /// </summary>
     public string defaultTooltip()
     {
-        LuaEffect sortEffect = effect as LuaEffect;
-        LuaPassiveInstance sortPassive = effect as LuaPassiveInstance;
-        if (sortEffect != null)
+        LuaEffect luaEffect = effect as LuaEffect;
+        LuaPassiveInstance luaPassive = effect as LuaPassiveInstance;
+        if (luaEffect != null)
         {
-            return sortEffect.BaseTooltip();
+            return luaEffect.BaseTooltip();
         }
 
-        return sortPassive == null ? effect.GenerateBlueTooltipText() : sortPassive.BaseTooltip();
+        return luaPassive == null ? effect.GenerateBlueTooltipText() : luaPassive.BaseTooltip();
     }
 
     public DynValue get(string name)

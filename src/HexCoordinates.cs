@@ -187,9 +187,9 @@ public class HexCoordinates : TyrantSerializable
             }
         }
 
-        float z = position.y / (HexMetrics.elevationStep);
+        float height = position.y / (HexMetrics.elevationStep);
 
-        return new HexCoordinates(iX, iZ, Mathf.RoundToInt(z));
+        return new HexCoordinates(iX, iZ, Mathf.RoundToInt(height));
     }
 
     public override string ToString() {
@@ -208,11 +208,11 @@ public class HexCoordinates : TyrantSerializable
         unchecked {
             // use fixed seed seeds to use the same behavior across a session
             // prefer seeds that are co-prime
-            int hashDigit = 17;
-            hashDigit = hashDigit * 23 + X.GetHashCode();
-            hashDigit = hashDigit * 23 + Y.GetHashCode();
-            hashDigit = hashDigit * 23 + Z.GetHashCode();
-            return hashDigit;
+            int hash = 17;
+            hash = hash * 23 + X.GetHashCode();
+            hash = hash * 23 + Y.GetHashCode();
+            hash = hash * 23 + Z.GetHashCode();
+            return hash;
         }
     }
 

@@ -44,13 +44,13 @@ public static class LuaApi
         foreach (object value in Enum.GetValues(typeof(T)))
             names[Enum.GetName(typeof(T), value)] = Convert.ToInt32(value);
 
-        Table meta  = new Table(script);
         Table proxy = new Table(script);
-        proxy["__index"]     = names;
+        Table meta  = new Table(script);
+        meta["__index"]      = names;
         string name = typeof(T).Name;
-        proxy["__newindex"]  = DynValue.NewCallback((c, a) => { throw new ScriptRuntimeException(name + " can't be changed"); }, "__newindex");
-        meta.MetaTable = proxy;
-        return DynValue.NewTable(meta);
+        meta["__newindex"]   = DynValue.NewCallback((c, a) => { throw new ScriptRuntimeException(name + " can't be changed"); }, "__newindex");
+        proxy.MetaTable = meta;
+        return DynValue.NewTable(proxy);
     }
 
     /// <summary>

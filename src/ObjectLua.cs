@@ -28,7 +28,7 @@ public class ObjectLua
     /// <summary>
     /// A fixed value, not read from obj; health can be set above or below it.
     /// </summary>
-    public int maxHealth { get { return 100; } }
+    public int maxHealth { get { return AbilityObjectSerializable.maxHealth; } }
 
     [MoonSharpHidden] public ObjectLua(BattleLua battle, AbilityObjectSerializable obj) { this.battle = battle; this.obj = obj; }
 

@@ -123,9 +123,9 @@ public class TilesLua
 
     public List<int> kinds()
     {
-        List<int> out_ = new List<int>();
+        List<int> result = new List<int>();
         // Kinds come in the dictionary's enumeration order.
-        foreach (TileIndicatorUtility.tileIndicatorType kind in tiles.Keys) out_.Add((int)kind);
-        return out_;
+        foreach (TileIndicatorUtility.tileIndicatorType kind in tiles.Keys) result.Add((int)kind);
+        return result;
     }
 }
