@@ -240,6 +240,10 @@ public class BattleBot
 
             HexCoordinates last;
 
+            // This entry is reached only when the earlier checks passed: the enemy is out of
+            // sight, it was seen before, it has moved since then, and its last-seen tile is not
+            // occupied. The copy then puts the enemy back where it was last seen, so the bot plans
+            // against what it knows rather than the enemy's real position.
             if (lastSeen.TryGetValue(unit.unitId, out last) && !last.Equals(at) && !bs.playerPositions.ContainsKey(bs.map.GetLowestTile(last)))
             {
                 unit.gridX = last.x;
@@ -346,16 +350,16 @@ public class BattleBot
 
         if (mine.Count == 0 && enemies.Count == 0)
         {
-            List<HexCoordinates> out_ = new List<HexCoordinates>();
+            List<HexCoordinates> outerTiles = new List<HexCoordinates>();
 
             foreach (HexCoordinates tile in bs.map.Tiles)
             {
                 // The first unit with nothing on the map picks a random low tile in the outer
                 // third. For example, radius 9 gives distance >= 6.
-                if (HexCoordinates.DistanceBetweenTwoCoordinates(tile, centre) >= radius * 2 / 3 && tile.Height < 5) { out_.Add(tile); }
+                if (HexCoordinates.DistanceBetweenTwoCoordinates(tile, centre) >= radius * 2 / 3 && tile.Height < 5) { outerTiles.Add(tile); }
             }
 
-            if (out_.Count > 0) { corner = out_[random.Next(out_.Count)]; }
+            if (outerTiles.Count > 0) { corner = outerTiles[random.Next(outerTiles.Count)]; }
         }
 
         bool suitsRange = PreferredRange(unit) > 1;
@@ -1327,10 +1331,6 @@ public class BattleBot
 
             int cost;
 
-            // This entry is reached only when the earlier checks passed: the enemy is out of
-            // sight, it was seen before, it has moved since then, and its last-seen tile is not
-            // occupied. The copy then puts the enemy back where it was last seen, so the bot plans
-            // against what it knows rather than the enemy's real position.
             if (around != null && walk.TryGetValue(around, out cost) && cost == step - 1) { return around; }
         }
 
