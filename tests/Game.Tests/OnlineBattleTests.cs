@@ -76,6 +76,24 @@ public class OnlineBattleTests : TempFolder
 	}
 
 	[Fact]
+	public void ATurnTheServerSentFirstStartsFromTheServersHealth()
+	{
+		OnlineGame game = Game();
+		BattleSimulation server = game.server.sim, client = game.clients[0].sim;
+		// On to the moment before a turn of one of client 2's units, which client 1 plays on the server's word.
+		PlayUntil(game, () => server.battleData.levelPhase == Phase.POSTMOVE && client.battleData.levelPhase == Phase.POSTMOVE
+			&& client.battleData.battleUnits[client.battleData.unitTurnOrder[1]] is BattleUnitSerializable next
+			&& next.health > 10 && client.battleData.GetPlayerFromUnit(next.unitId).playerId == 1);
+		int turn = client.battleData.turnCounter;
+		// Client 1's copy of the unit has drifted from the server's.
+		client.battleData.battleUnits[client.battleData.unitTurnOrder[1]].health -= 7;
+		PlayUntil(game, () => client.localActivations.ContainsKey(turn) && server.localActivations.ContainsKey(turn));
+
+		Assert.False(client.localActivations[turn].predicted);
+		Assert.Equal(server.localActivations[turn].healthBefore, client.localActivations[turn].healthBefore);
+	}
+
+	[Fact]
 	public void AMoveAClientCancelsIsCancelledOnTheServer()
 	{
 		OnlineGame game = Game();
