@@ -26,6 +26,17 @@ public class OnlineBattleTests : TempFolder
 		Assert.True(until());
 	}
 
+	// Plays on until server and client 1 have ended a turn and the next one is of a unit of the
+	// player that suits; returns that unit's id.
+	static int PlayUntilTheTurnBefore(OnlineGame game, int playerId, Func<BattleUnitSerializable, bool> suits)
+	{
+		BattleSimulation server = game.server.sim, client = game.clients[0].sim;
+		PlayUntil(game, () => server.battleData.levelPhase == Phase.POSTMOVE && client.battleData.levelPhase == Phase.POSTMOVE
+			&& client.battleData.battleUnits[client.battleData.unitTurnOrder[1]] is BattleUnitSerializable next
+			&& suits(next) && client.battleData.GetPlayerFromUnit(next.unitId).playerId == playerId);
+		return client.battleData.unitTurnOrder[1];
+	}
+
 	[Fact]
 	public void BothClientsEndAsTheServerWithTheTimeDamageDeathsItReports()
 	{
@@ -52,11 +63,8 @@ public class OnlineBattleTests : TempFolder
 		OnlineGame game = Game();
 		BattleSimulation server = game.server.sim, client = game.clients[0].sim;
 		// On to the moment before a turn of one of client 1's units that has its move queued.
-		PlayUntil(game, () => server.battleData.levelPhase == Phase.POSTMOVE && client.battleData.levelPhase == Phase.POSTMOVE
-			&& client.battleData.battleUnits[client.battleData.unitTurnOrder[1]] is BattleUnitSerializable next
-			&& next.premove != null && client.battleData.GetPlayerFromUnit(next.unitId).playerId == 0);
+		int unitId = PlayUntilTheTurnBefore(game, 0, next => next.premove != null);
 		int turn = client.battleData.turnCounter;
-		int unitId = client.battleData.unitTurnOrder[1];
 		// The client plays that turn first, on its own prediction.
 		game.clients[0].PlayUntil(() => client.localActivations.ContainsKey(turn));
 		Assert.True(client.localActivations[turn].predicted);
@@ -81,12 +89,10 @@ public class OnlineBattleTests : TempFolder
 		OnlineGame game = Game();
 		BattleSimulation server = game.server.sim, client = game.clients[0].sim;
 		// On to the moment before a turn of one of client 2's units, which client 1 plays on the server's word.
-		PlayUntil(game, () => server.battleData.levelPhase == Phase.POSTMOVE && client.battleData.levelPhase == Phase.POSTMOVE
-			&& client.battleData.battleUnits[client.battleData.unitTurnOrder[1]] is BattleUnitSerializable next
-			&& next.health > 10 && client.battleData.GetPlayerFromUnit(next.unitId).playerId == 1);
+		int unitId = PlayUntilTheTurnBefore(game, 1, next => next.health > 10);
 		int turn = client.battleData.turnCounter;
 		// Client 1's copy of the unit has drifted from the server's.
-		client.battleData.battleUnits[client.battleData.unitTurnOrder[1]].health -= 7;
+		client.battleData.battleUnits[unitId].health -= 7;
 		PlayUntil(game, () => client.localActivations.ContainsKey(turn) && server.localActivations.ContainsKey(turn));
 
 		Assert.False(client.localActivations[turn].predicted);
